@@ -22,7 +22,6 @@ using System.Text.Json.Nodes;
 using System.Linq;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using CrabHost;
 
 namespace PritaTro.CrabShellWin;
 
@@ -419,7 +418,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
             CancellationToken cancellationToken,
             string operationKey = "")
         {
-            await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576, true);
+            using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1048576, true);
             var importPath = "/api/v1/artifacts/import?filename=" + Uri.EscapeDataString(fileName);
             if (!string.IsNullOrWhiteSpace(operationKey))
             {
@@ -455,7 +454,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
             {
                 // The downloaded temp file is deleted when this stream closes, whatever the
                 // outcome.
-                await using var data = new FileStream(await DownloadCloudArtifactAsync(artifactRef, CancellationToken.None), FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1048576, FileOptions.Asynchronous | FileOptions.DeleteOnClose);
+                using var data = new FileStream(await DownloadCloudArtifactAsync(artifactRef, CancellationToken.None), FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1048576, FileOptions.Asynchronous | FileOptions.DeleteOnClose);
                 // Files over 24 MiB are refused before buffering, because the whole body is held
                 // in memory to send one Content-Length.
                 if (data.CanSeek && data.Length > 24 * 1024 * 1024)
@@ -555,8 +554,8 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 {
                     throw new InvalidDataException("cloud_artifact_download_too_large");
                 }
-                await using (var source = await response.Content.ReadAsStreamAsync(downloadTimeout.Token))
-                await using (var target = new FileStream(incomingPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1048576))
+                using (var source = await response.Content.ReadAsStreamAsync(downloadTimeout.Token))
+                using (var target = new FileStream(incomingPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1048576))
                 {
                     var copied = 0L;
                     var buffer = new byte[1048576];

@@ -23,7 +23,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         using var client = new TcpClient();
         using var cts = new CancellationTokenSource(timeout);
         await client.ConnectAsync(parts[0], port, cts.Token);
-        await using var stream = client.GetStream();
+        using var stream = client.GetStream();
         stream.ReadTimeout = (int)timeout.TotalMilliseconds;
         stream.WriteTimeout = (int)timeout.TotalMilliseconds;
         var requestBytes = JsonSerializer.SerializeToUtf8Bytes(payload);
@@ -140,7 +140,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         using var client = new TcpClient();
         using var cts = new CancellationTokenSource(timeout);
         await client.ConnectAsync(parts[0], port, cts.Token);
-        await using var stream = client.GetStream();
+        using var stream = client.GetStream();
         stream.WriteTimeout = (int)timeout.TotalMilliseconds;
         var requestBytes = JsonSerializer.SerializeToUtf8Bytes(payload);
         await stream.WriteAsync(EncodeFrame(packetType, requestBytes), cts.Token);

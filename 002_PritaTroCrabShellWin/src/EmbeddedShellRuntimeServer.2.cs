@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using FlowerCrab.Shell;
 
 namespace PritaTro.CrabShellWin;
 
@@ -667,7 +666,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             {
                 // CreateNew fails if the file already exists, so an existing file is never
                 // overwritten even if a generated name repeats.
-                await using (var output = new FileStream(
+                using (var output = new FileStream(
                              targetPath,
                              FileMode.CreateNew,
                              FileAccess.Write,

@@ -7,8 +7,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json.Nodes;
-using FlowerCrab.Shell;
-using BlueCrab.Shell;
 
 namespace PritaTro.CrabShellWin;
 

@@ -236,8 +236,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         // concurrent exports.
         var stagedSource = Path.Combine(stageRoot, token + Path.GetExtension(source).ToLowerInvariant());
         var stagedOutput = Path.Combine(stageRoot, token + ".pdf");
-        await using (var input = File.OpenRead(source))
-        await using (var output = File.Create(stagedSource)) {
+        using (var input = File.OpenRead(source))
+        using (var output = File.Create(stagedSource)) {
             await input.CopyToAsync(output);
         }
         parameters["source_path"] = stagedSource;

@@ -151,8 +151,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         // The millisecond UTC stamp plus a GUID make each target name unique, which CreateNew
         // requires since it throws if the file exists.
         var target = Path.Combine(downloadsPath, $"{DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmssfff")}-{Guid.NewGuid():N}-{rawName}");
-        await using var remoteStream = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using var localStream = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true);
+        using var remoteStream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var localStream = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true);
         await remoteStream.CopyToAsync(localStream, 1024 * 1024, cancellationToken);
         return target;
     }

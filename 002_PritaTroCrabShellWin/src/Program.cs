@@ -10,7 +10,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using FlowerCrab.Shell;
 using System.IO.Compression;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
