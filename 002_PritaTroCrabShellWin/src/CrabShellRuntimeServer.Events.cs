@@ -61,7 +61,7 @@ internal sealed partial class EmbeddedShellRuntimeServer
         return includeFiles;
     }
 
-    private async Task<JsonObject> RefreshCoreSyncProjectionAsync(bool includeFiles = true)
+    private async Task<JsonObject> RefreshCoreSyncProjectionAsync(bool includeFiles = true, bool force = false)
     {
         var skillRefresh = new JsonObject
         {
@@ -73,7 +73,7 @@ internal sealed partial class EmbeddedShellRuntimeServer
             ["status"] = "skipped",
             ["reason_code"] = "managed_adapter_owns_workflow_projection",
         };
-        var sync = await BuildCoreSyncProjectionAsync(includeFiles).ConfigureAwait(false);
+        var sync = await BuildCoreSyncProjectionAsync(includeFiles, requiresFreshLiveSnapshot: force).ConfigureAwait(false);
         var presence = await ProjectCoreWorkerPresenceAsync(sync).ConfigureAwait(false);
         sync["worker_presence"] = presence.DeepClone();
         sync["legacy_skill_refresh"] = skillRefresh.DeepClone();
@@ -295,7 +295,7 @@ internal sealed partial class EmbeddedShellRuntimeServer
         }
     }
 
-    private async Task<JsonObject> BuildCoreSyncProjectionAsync(bool includeFiles = true)
+    private async Task<JsonObject> BuildCoreSyncProjectionAsync(bool includeFiles = true, bool forceProbe = false, bool requiresFreshLiveSnapshot = false)
     {
         var enterprise = SessionString("enterprise_code");
         var userID = SessionString("user_id");
@@ -303,7 +303,8 @@ internal sealed partial class EmbeddedShellRuntimeServer
         var workspace = await SkillWorkspaceEnvelopeAsync(enterprise).ConfigureAwait(false);
         var skills = workspace?["skills"] as JsonArray ?? new JsonArray();
         var workerCapabilities = WorkerCapabilitiesFromSkills(skills);
-        var providerPolicy = await ResolveSharedComputePolicyAsync(instanceCode).ConfigureAwait(false);
+        // A restore or rebind drops the policy cached for an earlier run or account and asks again.
+        var providerPolicy = await ResolveSharedComputePolicyAsync(instanceCode, forceProbe || requiresFreshLiveSnapshot).ConfigureAwait(false);
         var sharedComputeEnabled = providerPolicy?["enabled"]?.GetValue<bool>() == true;
         var sharedComputeResources = sharedComputeEnabled ? await InspectSharedComputeResourcesAsync().ConfigureAwait(false) : new JsonObject();
         var sharedComputeCapabilities = sharedComputeEnabled ? InspectSharedComputeRuntimeBundle(sharedComputeResources, providerPolicy ?? new JsonObject()) : new JsonArray();
@@ -344,9 +345,10 @@ internal sealed partial class EmbeddedShellRuntimeServer
         };
     }
 
-    private async Task<JsonObject?> ResolveSharedComputePolicyAsync(string instanceCode)
+    private async Task<JsonObject?> ResolveSharedComputePolicyAsync(string instanceCode, bool refresh = false)
     {
-        if (SessionObject("shared_compute_provider")?["policy"] is JsonObject cached) return cached.DeepClone() as JsonObject;
+        if (refresh) { lock (sessionLock) { session.Remove("shared_compute_provider"); SaveSessionUnsafe(); } }
+        else if (SessionObject("shared_compute_provider")?["policy"] is JsonObject cached) return cached.DeepClone() as JsonObject;
         if (string.IsNullOrWhiteSpace(instanceCode)) return new JsonObject();
         try
         {

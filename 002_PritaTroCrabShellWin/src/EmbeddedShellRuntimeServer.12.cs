@@ -196,7 +196,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
         /// Reads reply frames until a terminal frame, the 200-frame cap, or the first frame when
         /// singleFrame is set; the timeout covers connect, write and every read together.
         /// </summary>
-        private async Task<List<JsonObject>> SendSocketJsonFramesAsync(byte packetType, JsonObject payload, TimeSpan timeout, bool singleFrame = false)
+        private async Task<List<JsonObject>> SendSocketJsonFramesAsync(byte packetType, JsonObject payload, TimeSpan timeout, bool singleFrame = false, bool includeStreams = false)
         {
             const int maxBodyLen = 32 * 1024 * 1024;
             using var timeoutCts = new CancellationTokenSource(timeout);
@@ -247,7 +247,14 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 {
                     throw new InvalidDataException("invalid_crabcore_socket_response");
                 }
-                responses.Add(obj);
+                // Without includeStreams, progress frames are dropped so they cannot fill the cap
+                // before the outcome; a task_success workflow event is kept because it carries the
+                // result that ToolResultFromFrames reports.
+                if (includeStreams || singleFrame || IsTerminalSocketFrame(obj) ||
+                    NodeString(obj["cmd"]) == "workflow_event" && NodeString(obj["event"]) == "task_success")
+                {
+                    responses.Add(obj);
+                }
                 if (singleFrame || IsTerminalSocketFrame(obj) || responses.Count >= 200)
                 {
                     return responses;

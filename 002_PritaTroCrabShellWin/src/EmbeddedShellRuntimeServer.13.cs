@@ -86,7 +86,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         return await DecodeEnvelopeAsync(response);
     }
 
-    private async Task<HttpResponseMessage> SendCloudAsync(HttpRequestMessage request, bool longRunning = false)
+    private async Task<HttpResponseMessage> SendCloudAsync(HttpRequestMessage request, bool longRunning = false, bool emitNetworkErrors = true)
     {
         var client = longRunning ? governanceHttp : http;
         try
@@ -102,13 +102,30 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             // The clone is disposed here, but the response it produced is returned to the caller,
             // who owns and disposes that response.
             using var retry = CloneRequest(request);
-            return await client.SendAsync(retry);
+            return await SendCloudRetryAsync(client, retry, emitNetworkErrors);
         }
         catch (IOException)
         {
             await Task.Delay(250);
             using var retry = CloneRequest(request);
+            return await SendCloudRetryAsync(client, retry, emitNetworkErrors);
+        }
+    }
+
+    /// <summary>
+    /// The envelope helpers report a failed retry to their own callers, so only the other callers
+    /// leave a trace of it here.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendCloudRetryAsync(HttpClient client, HttpRequestMessage retry, bool emitNetworkErrors)
+    {
+        try
+        {
             return await client.SendAsync(retry);
+        }
+        catch (Exception exception) when (emitNetworkErrors && exception is HttpRequestException or IOException)
+        {
+            TraceLifecycle("cloud_network_error", retry.RequestUri?.AbsolutePath, exception);
+            throw;
         }
     }
 

@@ -389,53 +389,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             return;
         }
         try {
-            var workspace =
-                ReadCoreRuntimeJsonObject(
-                    new[] { "data", "skill_workspace_exec.json" }) ??
-                ReadCoreRuntimeJsonObject(
-                    new[] { "data", "skill_workspace.json" });
-            var workspaceEnterprise = FirstNonEmpty(new[] {
-                NodeString(workspace?["enterprise"]),
-                NodeString(workspace?["enterprise_code"]),
-                NodeString(workspace?["identity"]?["enterprise_code"])
-            });
-            // The workspace file must belong to the session's enterprise; a workspace left from
-            // another enterprise is ignored so its services are not started for this account.
-            if (workspace is null ||
-                !string.Equals(
-                    workspaceEnterprise,
-                    SessionString("enterprise_code"),
-                    StringComparison.OrdinalIgnoreCase)) {
-                return;
-            }
-            var skills = workspace["skills"] as JsonArray ??
-                         workspace["raw"]?["skills"] as JsonArray ??
-                         [];
-            // A skill is managed only if its lifecycle uses the managed service schema, opts into
-            // auto start with the core, runs as a daemon outside the cloud scopes, and is not
-            // marked uninstalled or disabled; missing installed and enabled flags count as true.
-            var @managed = skills
-                .OfType<JsonObject>()
-                .Where(skill =>
-                    ((skill["lifecycle"] as JsonObject ??
-                      skill["ui_meta"]?["lifecycle"] as JsonObject) is
-                        { } lifecycle) &&
-                    string.Equals(
-                        NodeString(lifecycle["schema"]),
-                        "wincrabshell.managed_local_service.v1",
-                        StringComparison.Ordinal) &&
-                    (lifecycle["auto_start_with_core"]?.GetValue<bool>() ??
-                     false) &&
-                    string.Equals(
-                        NodeString(skill["execution_type"]),
-                        "daemon",
-                        StringComparison.OrdinalIgnoreCase) &&
-                    !StringEqualsAny(
-                        NodeString(skill["execution_scope"]),
-                        new[] { "cloud", "crab_cloud" }) &&
-                    (skill["installed"]?.GetValue<bool>() ?? true) &&
-                    (skill["execute_enabled"]?.GetValue<bool>() ?? true))
-                .ToArray();
+            var @managed = ManagedLocalServiceSkills();
             if (@managed.Length == 0) {
                 return;
             }
@@ -515,6 +469,60 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
     }
 
     /// <summary>
+    /// The daemon skills of the session's enterprise that run as managed local services.
+    /// </summary>
+    private JsonObject[] ManagedLocalServiceSkills()
+    {
+        var workspace =
+            ReadCoreRuntimeJsonObject(
+                new[] { "data", "skill_workspace_exec.json" }) ??
+            ReadCoreRuntimeJsonObject(
+                new[] { "data", "skill_workspace.json" });
+        var workspaceEnterprise = FirstNonEmpty(new[] {
+            NodeString(workspace?["enterprise"]),
+            NodeString(workspace?["enterprise_code"]),
+            NodeString(workspace?["identity"]?["enterprise_code"])
+        });
+        // The workspace file must belong to the session's enterprise; a workspace left from
+        // another enterprise is ignored so its services are not started for this account.
+        if (workspace is null ||
+            !string.Equals(
+                workspaceEnterprise,
+                SessionString("enterprise_code"),
+                StringComparison.OrdinalIgnoreCase)) {
+            return [];
+        }
+        var skills = workspace["skills"] as JsonArray ??
+                     workspace["raw"]?["skills"] as JsonArray ??
+                     [];
+        // A skill is managed only if its lifecycle uses the managed service schema, opts into
+        // auto start with the core, runs as a daemon outside the cloud scopes, and is not
+        // marked uninstalled or disabled; missing installed and enabled flags count as true.
+        return skills
+            .OfType<JsonObject>()
+            .Where(skill =>
+                ((skill["lifecycle"] as JsonObject ??
+                  skill["ui_meta"]?["lifecycle"] as JsonObject) is
+                    { } lifecycle) &&
+                string.Equals(
+                    NodeString(lifecycle["schema"]),
+                    "wincrabshell.managed_local_service.v1",
+                    StringComparison.Ordinal) &&
+                (lifecycle["auto_start_with_core"]?.GetValue<bool>() ??
+                 false) &&
+                string.Equals(
+                    NodeString(skill["execution_type"]),
+                    "daemon",
+                    StringComparison.OrdinalIgnoreCase) &&
+                !StringEqualsAny(
+                    NodeString(skill["execution_scope"]),
+                    new[] { "cloud", "crab_cloud" }) &&
+                (skill["installed"]?.GetValue<bool>() ?? true) &&
+                (skill["execute_enabled"]?.GetValue<bool>() ?? true))
+            .ToArray();
+    }
+
+    /// <summary>
     /// Adds dependency readiness to every dispatch. The local proxy manager
     /// is authorized for side effects only for actions other than check and
     /// stop; the GPU queue manager also receives the session identity.
@@ -544,7 +552,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             if (!StringEqualsAny(action, new[] { "check", "stop" })) {
                 arguments["side_effect_authorized"] = true;
             }
-            await AuthorizeLocalProxyArgumentsAsync(arguments);
+            await PerformLocalProxyActionAsync(arguments);
         }
         if (string.Equals(
                 skillCode,
@@ -683,7 +691,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
     internal async Task<bool> LogoutCurrentSessionAsync(
         CancellationToken cancellationToken,
         string? expectedSessionToken = null,
-        bool preserveIndependentServices = false)
+        bool preserveIndependentServices = false,
+        bool remote = true)
     {
         TraceLifecycle("logout_gate_wait");
         var waitClock = Stopwatch.StartNew();
@@ -711,7 +720,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             }
             await LogoutCurrentSessionUnderTransitionAsync(
                 cancellationToken,
-                preserveIndependentServices);
+                preserveIndependentServices,
+                remote);
             TraceLifecycle("logout_complete");
             return true;
         } finally {

@@ -492,7 +492,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 {
                     try
                     {
-                        await InstallApplicationUIForCurrentSessionAsync(installedID, complete: true);
+                        await InstallApplicationUIForCurrentSessionAsync(installedID, requireFresh: true);
                     }
                     catch (InvalidOperationException exception)
                         when (exception.Message == "application_ui_not_declared")

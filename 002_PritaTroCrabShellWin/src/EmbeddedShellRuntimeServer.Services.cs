@@ -39,41 +39,7 @@ namespace PritaTro.CrabShellWin
                 string targetAppId = NodeString(input["application_id"]).Trim();
                 if (scope == "client_components")
                 {
-                    bool forceRestart = JsonBool(input["force"], false);
-                    int activeJobs = CountActiveLocalJobs();
-                    // A component update restarts the shell, which would stop running jobs, so the
-                    // caller must pass force to go ahead while jobs are active.
-                    if (activeJobs > 0 && !forceRestart)
-                    {
-                        await JsonErrorAsync(context.Response, 409, $"当前有 {activeJobs} 个任务正在运行，请等待任务完成或确认强制重启更新。");
-                        return;
-                    }
-                    // Bootstrap is refreshed here rather than read from the session, so the
-                    // component release is the one currently published.
-                    var bootstrap = await RefreshBootstrapProjectionAsync();
-                    var version = bootstrap["version"] as JsonObject ?? new JsonObject();
-                    string releaseVersion = NodeString(version["current_version"]).Trim();
-                    var artifact = (version["artifacts"] as JsonArray)?.OfType<JsonObject>()
-                        .FirstOrDefault(item => NodeString(item["code"]).Equals("desktop_components", StringComparison.OrdinalIgnoreCase));
-                    if (artifact == null)
-                    {
-                        await JsonErrorAsync(context.Response, 409, "desktop_component_release_unavailable");
-                        return;
-                    }
-                    var prepared = await DownloadAndPrepareComponentUpdateAsync(artifact, releaseVersion, stop.Token);
-                    await JsonOkAsync(context.Response, new JsonObject
-                    {
-                        ["status"] = "restart_pending",
-                        ["release_version"] = releaseVersion,
-                        ["message"] = "更新包校验完成，WinCrabShell 即将重启并完成升级。"
-                    });
-                    // The restart is delayed about 1.2 seconds so the "restart_pending" response
-                    // has time to reach the client before the updater takes over the process.
-                    _ = Task.Run(async () =>
-                    {
-                        await Task.Delay(1200);
-                        LaunchComponentUpdater(prepared.UpdaterPath, prepared.ScriptPath, releaseVersion);
-                    });
+                    await ApplyClientComponentsUpdateAsync(context, input);
                     return;
                 }
                 var updatedApps = new JsonArray();
@@ -185,6 +151,49 @@ namespace PritaTro.CrabShellWin
             {
                 otaOperationGate.Release();
             }
+        }
+
+        /// <summary>
+        /// The client_components update shared by /api/ota/apply and /api/client-update; the caller
+        /// holds its own gate and turns exceptions into 502.
+        /// </summary>
+        private async Task ApplyClientComponentsUpdateAsync(HttpListenerContext context, JsonObject input)
+        {
+            bool forceRestart = JsonBool(input["force"], false);
+            int activeJobs = CountActiveLocalJobs();
+            // A component update restarts the shell, which would stop running jobs, so the
+            // caller must pass force to go ahead while jobs are active.
+            if (activeJobs > 0 && !forceRestart)
+            {
+                await JsonErrorAsync(context.Response, 409, $"当前有 {activeJobs} 个任务正在运行，请等待任务完成或确认强制重启更新。");
+                return;
+            }
+            // Bootstrap is refreshed here rather than read from the session, so the
+            // component release is the one currently published.
+            var bootstrap = await RefreshBootstrapProjectionAsync();
+            var version = bootstrap["version"] as JsonObject ?? new JsonObject();
+            string releaseVersion = NodeString(version["current_version"]).Trim();
+            var artifact = (version["artifacts"] as JsonArray)?.OfType<JsonObject>()
+                .FirstOrDefault(item => NodeString(item["code"]).Equals("desktop_components", StringComparison.OrdinalIgnoreCase));
+            if (artifact == null)
+            {
+                await JsonErrorAsync(context.Response, 409, "desktop_component_release_unavailable");
+                return;
+            }
+            var prepared = await DownloadAndPrepareComponentUpdateAsync(artifact, releaseVersion, stop.Token);
+            await JsonOkAsync(context.Response, new JsonObject
+            {
+                ["status"] = "restart_pending",
+                ["release_version"] = releaseVersion,
+                ["message"] = "更新包校验完成，WinCrabShell 即将重启并完成升级。"
+            });
+            // The restart is delayed about 1.2 seconds so the "restart_pending" response
+            // has time to reach the client before the updater takes over the process.
+            _ = Task.Run(async () =>
+            {
+                await Task.Delay(1200);
+                LaunchComponentUpdater(prepared.UpdaterPath, prepared.ScriptPath, releaseVersion);
+            });
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
@@ -118,6 +119,31 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         webRoot = Path.Combine(AppContext.BaseDirectory, "web");
         sessionStorePath = Path.Combine(options.RuntimeStateDir, "account_session.json");
         applicationCatalogSnapshotPath = Path.Combine(options.RuntimeStateDir, "application_catalog_snapshots.json");
+        listener = new HttpListener();
+        stop = new CancellationTokenSource();
+        // Cloud clients may go through the system proxy; their timeouts must exceed the per-call
+        // deadlines of the callers. Core is on loopback and the artifact transfers carry their own
+        // deadlines, so those two clients never time out by themselves.
+        http = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(30) };
+        governanceHttp = new HttpClient(new HttpClientHandler()) { Timeout = TimeSpan.FromMinutes(10) };
+        adapterHttp = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
+        artifactHttp = new HttpClient(new HttpClientHandler()) { Timeout = Timeout.InfiniteTimeSpan };
+        startedAt = DateTimeOffset.UtcNow;
+        sessionLock = new object();
+        applicationCatalogSnapshotLock = new object();
+        voiceProfileLock = new object();
+        materialLibraryLock = new object();
+        mediaAuthLock = new object();
+        workerRecoveryGate = new SemaphoreSlim(1, 1);
+        sessionRenewalGate = new SemaphoreSlim(1, 1);
+        accountSessionTransitionGate = new SemaphoreSlim(1, 1);
+        managedLocalServiceGate = new SemaphoreSlim(1, 1);
+        runtimeProjectionSyncGate = new SemaphoreSlim(1, 1);
+        clientUpdateGate = new SemaphoreSlim(1, 1);
+        otaOperationGate = new SemaphoreSlim(1, 1);
+        mediaAuthProcesses = new Dictionary<string, Process>(StringComparer.OrdinalIgnoreCase);
+        eventClients = new ConcurrentDictionary<Guid, HttpListenerResponse>();
+        session = new JsonObject();
         listener.Prefixes.Add($"http://{options.RuntimeAddr.TrimEnd('/')}/");
     }
 
@@ -198,6 +224,22 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         TraceLifecycle("restore_gate_acquired");
         try
         {
+            await RefreshSessionRuntimeAsync(true, cancellationToken);
+        }
+        finally
+        {
+            accountSessionTransitionGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// The steps after sign-in and after a restore, run with the transition gate held. A restore
+    /// re-binds the stored session first; a sign-in has just bound it.
+    /// </summary>
+    private async Task RefreshSessionRuntimeAsync(bool rebind, CancellationToken cancellationToken)
+    {
+        try
+        {
             lock (sessionLock)
             {
                 session["restore_status"] = "refreshing";
@@ -206,9 +248,12 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             // Cancellation is checked between steps so a stop does not begin another cloud or core
             // call.
             cancellationToken.ThrowIfCancellationRequested();
-            await RefreshRestoredCoreBindingAsync(cancellationToken);
-            TraceLifecycle("restore_cloud_bind_complete");
-            cancellationToken.ThrowIfCancellationRequested();
+            if (rebind)
+            {
+                await RefreshRestoredCoreBindingAsync(cancellationToken);
+                TraceLifecycle("restore_cloud_bind_complete");
+                cancellationToken.ThrowIfCancellationRequested();
+            }
             await ConfigureRestoredCoreIdentityAsync(cancellationToken);
             TraceLifecycle("restore_core_complete");
             cancellationToken.ThrowIfCancellationRequested();
@@ -247,10 +292,6 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 session["restore_refreshed_at"] = DateTimeOffset.UtcNow.ToString("O");
                 SaveSessionUnsafe();
             }
-        }
-        finally
-        {
-            accountSessionTransitionGate.Release();
         }
     }
 

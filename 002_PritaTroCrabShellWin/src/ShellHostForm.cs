@@ -191,11 +191,12 @@ internal sealed class ShellHostForm : Form
         }
         Show();
         // Show alone does not restore a minimized or background window; the native calls bring it
-        // forward.
-        ShowWindowAsync(Handle, SwRestore);
+        // forward. user32 exists only on Windows.
+        var windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        if (windows) ShowWindowAsync(Handle, SwRestore);
         Activate();
         BringToFront();
-        SetForegroundWindow(Handle);
+        if (windows) SetForegroundWindow(Handle);
     }
 
     private async Task LogoutFromTrayAsync()
@@ -228,7 +229,7 @@ internal sealed class ShellHostForm : Form
         }
         catch (Exception ex)
         {
-            ShellLifecycleLog.Write(options.RuntimeStateDir, "exit_logout_incomplete", exception: ex);
+            ShellLifecycleLog.Write(options.RuntimeStateDir, "exit_logout_incomplete", error: ex);
         }
         AppendLifecycleLog("exit_closing_window");
         // Set just before Close so OnFormClosing lets this close through instead of hiding to the
@@ -261,7 +262,7 @@ internal sealed class ShellHostForm : Form
         }
         catch (Exception ex)
         {
-            ShellLifecycleLog.Write(options.RuntimeStateDir, "startup_failed", exception: ex);
+            ShellLifecycleLog.Write(options.RuntimeStateDir, "startup_failed", error: ex);
             ShowStatus("Unable to start WinCrabShell local service.\r\n" + ex.Message);
         }
     }
@@ -323,7 +324,7 @@ internal sealed class ShellHostForm : Form
         }
         catch (Exception ex)
         {
-            ShellLifecycleLog.Write(options.RuntimeStateDir, "webview_initialize_failed", exception: ex);
+            ShellLifecycleLog.Write(options.RuntimeStateDir, "webview_initialize_failed", error: ex);
             ShowStatus("Unable to start WebView2 host.\r\n" + ex.Message);
         }
     }

@@ -27,6 +27,14 @@ internal sealed record ShellHostOptions(
     int Height)
 {
     /// <summary>
+    /// The core socket address as an endpoint; the framed socket calls connect by its address and
+    /// port.
+    /// </summary>
+    internal System.Net.IPEndPoint SocketAddr => new(
+        System.Net.IPAddress.Parse(CrabCoreSocketAddr[..CrabCoreSocketAddr.LastIndexOf(':')]),
+        int.Parse(CrabCoreSocketAddr[(CrabCoreSocketAddr.LastIndexOf(':') + 1)..]));
+
+    /// <summary>
     /// Split out from Parse because the device identity and the core and AI folders default to
     /// paths under this folder.
     /// </summary>

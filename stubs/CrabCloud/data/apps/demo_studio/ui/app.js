@@ -1,0 +1,1 @@
+document.getElementById("status").textContent = "Demo Studio UI loaded at " + new Date().toISOString();
