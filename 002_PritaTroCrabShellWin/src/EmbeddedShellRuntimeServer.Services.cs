@@ -124,7 +124,9 @@ namespace PritaTro.CrabShellWin
                             }
                         }
                     }
-                    catch { }
+                    // Asked for on its own, a failed web shell update (such as a sha256 mismatch)
+                    // is reported as 502 by the catch below.
+                    catch when (scope != "web_shell") { }
                 }
                 // The baseline is recorded even when some steps failed, since those failures were
                 // swallowed above.

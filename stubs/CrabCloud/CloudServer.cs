@@ -203,16 +203,14 @@ public sealed class CloudServer : IDisposable
     static string BearerToken(HttpListenerRequest req) =>
         req.Headers["Authorization"] is { } h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h.Substring(7).Trim() : "";
 
-    // A live session's token, or its core credential token (so a core stand-in can look up its prepares).
+    // The live session of the bearer token.
     JsonObject Auth(HttpListenerRequest req)
     {
         var token = BearerToken(req);
         if (token.Length == 0) throw new CloudException(401, "session_token_required");
         lock (gate)
         {
-            var session = Sessions[token] as JsonObject
-                ?? Sessions.Select(p => p.Value as JsonObject).FirstOrDefault(s => s != null && Str(s["core_token"]) == token)
-                ?? throw new CloudException(401, "session_invalid");
+            var session = Sessions[token] as JsonObject ?? throw new CloudException(401, "session_invalid");
             if (!DateTimeOffset.TryParse(Str(session["expires_at"]), out var expires) || expires <= DateTimeOffset.UtcNow) throw new CloudException(401, "session_expired");
             return session;
         }
@@ -761,8 +759,11 @@ public sealed class CloudServer : IDisposable
 
     JsonObject ShotSequence(JsonObject s, JsonObject body)
     {
+        // A shot sequence is prepared only from a manifest this user planned (manifests/plan) and approved (manifests/approve).
+        var manifest = Find(List(UserOwner(s), "manifest"), "manifest_id", Need(body, "manifest_id")) ?? throw new CloudException(404, "manifest_not_found");
+        if (Str(manifest["status"]) != "approved") throw new CloudException(409, "manifest_not_approved");
         var id = "seq_" + RandomHex(8);
-        var bootstrap = new JsonObject { ["sequence_id"] = id, ["enterprise_code"] = Field(s, "enterprise_code"), ["user_id"] = Field(s, "user_id"), ["desktop_instance_code"] = Instance(s), ["request"] = body.DeepClone(), ["prepared_at"] = Now() };
+        var bootstrap = new JsonObject { ["sequence_id"] = id, ["enterprise_code"] = Field(s, "enterprise_code"), ["user_id"] = Field(s, "user_id"), ["desktop_instance_code"] = Instance(s), ["manifest"] = Clone(manifest), ["request"] = body.DeepClone(), ["prepared_at"] = Now() };
         List(UserOwner(s), "shot_sequences").Add(bootstrap.DeepClone());
         return new JsonObject { ["sequence_id"] = id, ["bootstrap"] = bootstrap };
     }

@@ -285,8 +285,26 @@ public sealed partial class CoreServer
             ["skill_code"] = skillCode, ["session_id"] = id, ["invocation_id"] = Str(request["invocation_id"]),
             ["execution_scope"] = Str(request["execution_scope"]), ["parameters"] = parameters.DeepClone(),
         };
+        if (skillCode == "local_proxy_manager" && Str(parameters["action"]) == "prepare_key") PrepareProxyKey(result);
         Finish(job, "success", result);
         return [Reply("run_skill_result", "success", new JsonObject { ["job_id"] = id, ["session_id"] = id, ["payload"] = result.DeepClone() })];
+    }
+
+    /// <summary>
+    /// local_proxy_manager's prepare_key: a new key pair under data/local_proxy of the state
+    /// directory; the result carries the public key text and the private key file as "key".
+    /// </summary>
+    void PrepareProxyKey(JsonObject result)
+    {
+        var dir = Path.Combine(StateDir, "data", "local_proxy");
+        Directory.CreateDirectory(dir);
+        var secret = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+        var privateKey = Path.Combine(dir, "id_relay_" + secret.Substring(0, 8));
+        var publicKey = "ssh-ed25519 " + Convert.ToBase64String(Encoding.UTF8.GetBytes(secret.Substring(32))) + " crabcore-standin";
+        File.WriteAllText(privateKey, secret + "\n");
+        File.WriteAllText(privateKey + ".pub", publicKey + "\n");
+        result["public_key"] = publicKey;
+        result["key"] = privateKey;
     }
 
     /// <summary>

@@ -5,6 +5,8 @@
 //   POST /pritatro/v1/standin/services/stop {skill_code}  stops a managed service from outside.
 //   POST /pritatro/v1/standin/deployment {applications[], creation_experience_projections[]}
 //        sets what runtime/sync reports as deployed applications.
+// POST /pritatro/v1/workflow/interactions/complete with an "output" object finishes that instance
+// with it (there is no workflow engine here); instances/detail then returns it as data.output.
 // GET /pritatro/v1/health also lists the services and the one-way frames (types 84, 128) received.
 using System.Net;
 using System.Net.Sockets;
@@ -45,7 +47,7 @@ public sealed partial class CoreServer : IDisposable
     readonly object gate = new();
     readonly HttpListener http = new();
     readonly TcpListener socket;
-    readonly string eventsUrl;
+    readonly string eventsUrl, shellUrl;
     readonly CancellationTokenSource stop = new();
     // Everything below is guarded by gate.
     string enterprise = "", instance = "", user = "", coreToken = "";
@@ -73,6 +75,7 @@ public sealed partial class CoreServer : IDisposable
         socket = new TcpListener(LoopbackEndPoint(socketAddr));
         LoopbackEndPoint(runtimeAddr);
         eventsUrl = "http://" + runtimeAddr + "/api/core/events";
+        shellUrl = "http://" + runtimeAddr;
     }
 
     static IPEndPoint LoopbackEndPoint(string addr)
@@ -124,7 +127,8 @@ public sealed partial class CoreServer : IDisposable
             foreach (var key in request.QueryString.AllKeys.Where(k => k is not null)) query[key!] = request.QueryString[key];
             // The shell sends no token on its health and worker-status probes (.10.cs:64, .6.cs:632).
             var token = (Environment.GetEnvironmentVariable("WINCRAB_DESKTOP_TOKEN") ?? "").Trim();
-            var open = method == "GET" && route is "health" or "worker/status";
+            // The stand-in's own routes are called from outside the shell, which holds the token.
+            var open = method == "GET" && route is "health" or "worker/status" || route.StartsWith("standin/", StringComparison.Ordinal);
             if (token.Length > 0 && !open && (request.Headers["X-Crab-Token"] ?? "").Trim() != token)
             {
                 reply = Fail(401, "crab_token_invalid");
@@ -138,6 +142,7 @@ public sealed partial class CoreServer : IDisposable
                     var text = await reader.ReadToEndAsync();
                     if (text.Trim().Length > 0) body = JsonNode.Parse(text) as JsonObject ?? throw new InvalidDataException("json_object_required");
                 }
+                if (method == "POST" && route == "runtime/sync") await SaveSkillWorkspaceAsync(body);
                 reply = Route(method, route, query, body);
             }
         }
@@ -315,6 +320,61 @@ public sealed partial class CoreServer : IDisposable
     }
 
     /// <summary>
+    /// Before runtime/sync answers (unless include_files is false), the core refreshes its skill
+    /// workspace file (data/skill_workspace.json, which the shell reads for its managed local
+    /// services and as its workspace fallback). The stand-in does not reach the cloud itself: it
+    /// asks the shell that started it for the cloud's workspace (GET /api/skills?refresh=true) and
+    /// keeps it with the authorization of the identity it was handed. Best effort: on any failure
+    /// the old file stays.
+    /// </summary>
+    async Task SaveSkillWorkspaceAsync(JsonObject body)
+    {
+        string token, enterpriseCode, instanceCode, userID;
+        lock (gate)
+        {
+            if (body["include_files"] is JsonValue include && include.TryGetValue<bool>(out var files) && !files) return;
+            if (IdentityMismatch(body).Length > 0 || coreToken.Length == 0) return;
+            (token, enterpriseCode, instanceCode, userID) = (coreToken, enterprise, instance, user);
+        }
+        try
+        {
+            using var response = await eventClient.GetAsync(shellUrl + "/api/skills?refresh=true");
+            var data = JsonNode.Parse(await response.Content.ReadAsStringAsync())?["data"];
+            // Only the cloud's answer counts: the shell's fallback is this very file.
+            if (!response.IsSuccessStatusCode || Str(data?["sync_source"]) != "crabcloud_workspace" || data?["skills"] is not JsonArray skills) return;
+            var dataDir = Path.Combine(StateDir, "data");
+            JsonNode? bootstrap = null;
+            try { bootstrap = JsonNode.Parse(File.ReadAllText(Path.Combine(dataDir, "bootstrap.json"))); } catch { }
+            using var sha = System.Security.Cryptography.SHA256.Create();
+            var hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(skills.ToJsonString()))).Replace("-", "").ToLowerInvariant();
+            lock (gate)
+            {
+                // The identity may have changed while the shell answered.
+                if ((token, enterpriseCode, instanceCode, userID) != (coreToken, enterprise, instance, user)) return;
+                var workspace = new JsonObject
+                {
+                    ["enterprise"] = enterpriseCode, ["skills"] = skills.DeepClone(), ["synced_at"] = Now(),
+                    ["authorization"] = new JsonObject
+                    {
+                        ["enterprise_code"] = enterpriseCode, ["user_id"] = userID, ["desktop_instance_code"] = instanceCode,
+                        ["session_generation"] = Str(body["session_generation"]), ["authorization_epoch"] = epoch.ToString(),
+                        ["expires_at"] = Str(bootstrap?["session"]?["expires_at"]), ["content_hash"] = hash,
+                    },
+                };
+                Directory.CreateDirectory(dataDir);
+                var path = Path.Combine(dataDir, "skill_workspace.json");
+                File.WriteAllText(path + ".tmp", workspace.ToJsonString());
+                if (File.Exists(path)) File.Delete(path);
+                File.Move(path + ".tmp", path);
+            }
+        }
+        catch
+        {
+            // The shell or the cloud may not answer; the core keeps its last workspace.
+        }
+    }
+
+    /// <summary>
     /// skills/invoke: health/check/status/start/stop/restart drive a managed local service whose
     /// state is kept per skill; any other action is a run that echoes its arguments as the result.
     /// </summary>
@@ -424,6 +484,13 @@ public sealed partial class CoreServer : IDisposable
         if (route == "workflow/interactions/complete")
         {
             var stored = Stored(method, route, query, body);
+            // No workflow engine runs here: an interaction that hands over an output object
+            // finishes the instance with it, and instances/detail then carries it as "output".
+            if (item is not null && body["output"] is JsonObject output)
+            {
+                item["output"] = output.DeepClone();
+                item["status"] = "succeeded";
+            }
             if (item is not null) AddInstanceEvent(item, "interaction_completed", body.DeepClone().AsObject());
             return stored;
         }
