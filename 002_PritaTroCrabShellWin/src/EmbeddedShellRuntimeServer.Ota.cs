@@ -93,37 +93,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         string archivePath = Path.Combine(stagingRoot, "desktop-components.zip");
         try
         {
-            using (var request = new HttpRequestMessage(HttpMethod.Get, uri))
-            {
-                using var response = await artifactHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-                response.EnsureSuccessStatusCode();
-                using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-                using var destination = new FileStream(archivePath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                await source.CopyToAsync(destination, cancellationToken);
-            }
-            using (var archiveStream = File.OpenRead(archivePath))
-            {
-                string actualHash = Convert.ToHexString(await SHA256.HashDataAsync(archiveStream, cancellationToken));
-                if (!actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
-                {
-                    throw new InvalidOperationException("desktop_component_update_sha256_mismatch");
-                }
-            }
-            using (var archive = ZipFile.OpenRead(archivePath))
-            {
-                // Every entry is checked before anything is extracted, so a "../" or rooted entry
-                // fails without writing any file outside the staging folder.
-                string prefix = Path.GetFullPath(filesDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                foreach (var entry in archive.Entries)
-                {
-                    string target = Path.GetFullPath(Path.Combine(filesDir, entry.FullName));
-                    if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                    {
-                        throw new InvalidOperationException("desktop_component_update_archive_path_invalid");
-                    }
-                }
-                ZipFileExtensions.ExtractToDirectory(archive, filesDir);
-            }
+            await DownloadCheckedArchiveAsync(uri, expectedHash, archivePath, "desktop_component_update", cancellationToken);
+            ExtractCheckedArchive(archivePath, filesDir, "desktop_component_update");
             File.Delete(archivePath);
             return WriteComponentUpdateScript(stagingRoot, filesDir);
         }

@@ -225,24 +225,7 @@ namespace PritaTro.CrabShellWin
             string archivePath = Path.Combine(stagingRoot, "web-shell.zip");
             try
             {
-                using (var request = new HttpRequestMessage(HttpMethod.Get, uri))
-                {
-                    using var response = await artifactHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-                    response.EnsureSuccessStatusCode();
-                    using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-                    using var destination = new FileStream(archivePath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                    await source.CopyToAsync(destination, cancellationToken);
-                }
-                using (var archiveStream = File.OpenRead(archivePath))
-                {
-                    // The hash is checked on the file as written to disk, and only a match lets
-                    // extraction start; a failed download never replaces the installed bundle.
-                    string actualHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(archiveStream, cancellationToken));
-                    if (!actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
-                    {
-                        throw new InvalidOperationException("web_shell_update_sha256_mismatch");
-                    }
-                }
+                await DownloadCheckedArchiveAsync(uri, expectedHash, archivePath, "web_shell_update", cancellationToken);
                 // Any character other than letters, digits, '-', '.' and '_' becomes '_', so
                 // "1.2/beta" becomes the folder "1.2_beta" and the version cannot add path
                 // segments.
@@ -255,24 +238,7 @@ namespace PritaTro.CrabShellWin
                     Directory.Delete(targetDir, true);
                 }
                 Directory.CreateDirectory(targetDir);
-                using (var archive = System.IO.Compression.ZipFile.OpenRead(archivePath))
-                {
-                    // The trailing separator makes the prefix check exact, so a sibling folder
-                    // such as "1.0x" cannot pass as inside "1.0".
-                    string prefix = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                    foreach (var entry in archive.Entries)
-                    {
-                        // Every entry is checked before anything is extracted, so an archive with
-                        // a "../" or rooted entry fails without writing any file outside the
-                        // bundle folder.
-                        string target = Path.GetFullPath(Path.Combine(targetDir, entry.FullName));
-                        if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                        {
-                            throw new InvalidOperationException("web_shell_update_archive_path_invalid");
-                        }
-                    }
-                    System.IO.Compression.ZipFileExtensions.ExtractToDirectory(archive, targetDir, true);
-                }
+                ExtractCheckedArchive(archivePath, targetDir, "web_shell_update");
                 // An archive without a top-level index.html is rejected before the state file
                 // points to it, so the state never names a bundle that cannot load.
                 if (!File.Exists(Path.Combine(targetDir, "index.html")))
@@ -300,6 +266,53 @@ namespace PritaTro.CrabShellWin
                 // The staging folder is removed on success and on failure; an error while deleting
                 // is ignored so it cannot hide the original exception.
                 try { if (Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot, true); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// Downloads an update archive and checks its hash on the file as written to disk; only a
+        /// match lets extraction start, so a failed download never replaces what is installed.
+        /// Errors are named after the kind of update.
+        /// </summary>
+        private async Task DownloadCheckedArchiveAsync(Uri uri, string expectedHash, string archivePath, string errorPrefix, CancellationToken cancellationToken)
+        {
+            using (var request = new HttpRequestMessage(HttpMethod.Get, uri))
+            {
+                using var response = await artifactHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                response.EnsureSuccessStatusCode();
+                using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+                using var destination = new FileStream(archivePath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                await source.CopyToAsync(destination, cancellationToken);
+            }
+            using (var archiveStream = File.OpenRead(archivePath))
+            {
+                string actualHash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(archiveStream, cancellationToken));
+                if (!actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException(errorPrefix + "_sha256_mismatch");
+                }
+            }
+        }
+
+        private static void ExtractCheckedArchive(string archivePath, string targetDir, string errorPrefix)
+        {
+            using (var archive = System.IO.Compression.ZipFile.OpenRead(archivePath))
+            {
+                // The trailing separator makes the prefix check exact, so a sibling folder
+                // such as "1.0x" cannot pass as inside "1.0".
+                string prefix = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                foreach (var entry in archive.Entries)
+                {
+                    // Every entry is checked before anything is extracted, so an archive with
+                    // a "../" or rooted entry fails without writing any file outside the
+                    // target folder.
+                    string target = Path.GetFullPath(Path.Combine(targetDir, entry.FullName));
+                    if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new InvalidOperationException(errorPrefix + "_archive_path_invalid");
+                    }
+                }
+                System.IO.Compression.ZipFileExtensions.ExtractToDirectory(archive, targetDir, true);
             }
         }
 
