@@ -260,6 +260,7 @@ internal sealed partial class EmbeddedShellRuntimeServer
         {
             // A logout or account switch during the reconnect makes this result stale.
             if (!string.Equals(SessionStringUnsafe("session_token"), sessionToken, StringComparison.Ordinal)) return;
+            StoreCoreSyncSuccessUnsafe(sync);
             session["worker_presence"] = presence.DeepClone();
             session["worker_recovery"] = new JsonObject
             {
