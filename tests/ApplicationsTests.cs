@@ -21,6 +21,11 @@ public class ApplicationsTests
         var (_, catalog) = await host.GetAsync("/api/applications/catalog");
         var installation = catalog["data"]!["installations"]!.AsArray().Single()!;
         Assert.Equal("demo_studio", installation["application_id"]!.GetValue<string>());
+        // A catalog reply with no envelope fails and leaves the stored catalog in place.
+        host.CloudAnswer = (path, envelope) => { if (path == "/api/v1/applications/catalog") envelope.Clear(); };
+        Assert.Equal(502, (await host.GetAsync("/api/applications/catalog?refresh=true")).Status);
+        host.CloudAnswer = null;
+        Assert.Equal(catalog.ToJsonString(), (await host.GetAsync("/api/applications/catalog")).Body.ToJsonString());
 
         var (status, installed) = await host.PostAsync("/api/applications/ui/install", new JsonObject { ["application_id"] = "demo_studio" });
         Assert.True(status == 200, installed.ToJsonString());
@@ -101,6 +106,11 @@ public class ApplicationsTests
         Assert.StartsWith("artifact://cloud/", cloud["artifact_ref"]!.GetValue<string>());
         Assert.Equal(sha, cloud["sha256"]!.GetValue<string>());
         Assert.Equal(bytes, await ContentAsync(host, cloud["artifact_ref"]!.GetValue<string>()));
+        // A download cut off by the cloud ends the local response with a 502.
+        host.Answer = path => path == "/api/v1/artifacts/download" ? (200, null) : null;
+        using (var cut = await host.Http.GetAsync(host.Url + "/api/artifacts/content?ref=" + Uri.EscapeDataString(cloud["artifact_ref"]!.GetValue<string>())))
+            Assert.Equal(502, (int)cut.StatusCode);
+        host.Answer = null;
 
         var (emptyStatus, empty) = await host.SendAsync(new HttpRequestMessage(HttpMethod.Post, host.Url + "/api/artifacts/import?filename=a.png") { Content = new ByteArrayContent([]) });
         Assert.Equal(400, emptyStatus);

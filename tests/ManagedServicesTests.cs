@@ -10,7 +10,7 @@ public class ManagedServicesTests
     [Fact]
     public async Task ServiceReportedUnhealthyIsRestartedOnTheNextPass()
     {
-        using var host = await ShellHost.StartAsync();
+        using var host = await ShellHost.StartAsync(relayCore: true);
         await host.LoginAsync();
         // Sign-in's pass finds the seed daemon skill not running and starts it.
         var first = await host.WaitSessionAsync(s => Receipt(s) is not null);
@@ -32,6 +32,14 @@ public class ManagedServicesTests
         var service = await CoreServiceAsync(host);
         Assert.Equal("running", service["state"]!.GetValue<string>());
         Assert.Equal(2, service["start_count"]!.GetValue<int>());
+
+        // An error page from the core fails the check and the restart; the pass still ends and is kept.
+        host.Answer = path => path == "/pritatro/v1/skills/invoke" ? (502, "<html>Bad Gateway</html>") : null;
+        checkedAt = next["managed_local_services"]!["checked_at"]!.GetValue<string>();
+        Assert.Equal(200, (await host.PostAsync("/api/session/rebind-device")).Status);
+        var failed = await host.WaitSessionAsync(s => s["managed_local_services"]?["checked_at"]?.GetValue<string>() != checkedAt, 10);
+        Assert.Equal("retrying", failed["managed_local_services"]?["status"]?.GetValue<string>());
+        Assert.Equal(("failed", "failed"), (Receipt(failed)?["health_status"]?.GetValue<string>(), Receipt(failed)?["recovery_status"]?.GetValue<string>()));
     }
 
     private static JsonObject? Receipt(JsonObject session) =>

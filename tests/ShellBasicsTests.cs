@@ -43,6 +43,13 @@ public class ShellBasicsTests
         Assert.Equal((404, "not_found"), (unknown, unknownBody["msg"]!.GetValue<string>()));
         var (wrongMethod, wrongMethodBody) = await host.PostAsync("/api/health");
         Assert.Equal((405, "method_not_allowed"), (wrongMethod, wrongMethodBody["msg"]!.GetValue<string>()));
+
+        // Started again after it was disposed, the runtime reports its closed listener instead of
+        // returning as if it served.
+        var disposed = new EmbeddedShellRuntimeServer(ShellHostOptions.Parse(["--url", "http://127.0.0.1:" + ShellHost.FreePort() + "/web/", "--runtime-state-dir", NewDir(), "--no-managed-core"]));
+        await disposed.StartAsync(CancellationToken.None);
+        disposed.Dispose();
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => disposed.StartAsync(CancellationToken.None));
     }
 
     [Fact]

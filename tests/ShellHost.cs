@@ -13,7 +13,9 @@ namespace PritaTro.CrabShellWin.Tests;
 /// operations), with the cloud and core stand-ins started in-process on free loopback ports.
 /// The cloud is reached through a relay of the test's own, so a test can give its own cloud
 /// answers (CloudAnswer edits the reply envelope of a path). With licensed, the relay's bootstrap
-/// carries an active licence, which the stand-in itself never grants.
+/// carries an active licence, which the stand-in itself never grants. With relayCore, the core's
+/// HTTP API is reached through a relay too. Answer can answer a path on either relay in the
+/// upstream's place; a null body sends the headers and drops the connection inside the body.
 /// </summary>
 internal sealed class ShellHost : IDisposable
 {
@@ -25,10 +27,12 @@ internal sealed class ShellHost : IDisposable
     public readonly CoreProcessManager CoreProcess;
     public readonly HttpClient Http = new(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(60) };
     private readonly HttpListener relay;
+    private readonly HttpListener? coreRelay;
     private readonly string cloudDir;
     public Action<string, JsonObject>? CloudAnswer;
+    public Func<string, (int Status, string? Body)?>? Answer;
 
-    private ShellHost(string root, bool withCore, bool licensed, string[] extraArgs)
+    private ShellHost(string root, bool withCore, bool licensed, bool relayCore, string[] extraArgs)
     {
         Root = root;
         Directory.CreateDirectory(root);
@@ -39,15 +43,24 @@ internal sealed class ShellHost : IDisposable
         relay = new HttpListener();
         relay.Prefixes.Add(cloudUrl + "/");
         relay.Start();
-        _ = Task.Run(RelayLoopAsync);
+        _ = Task.Run(() => RelayLoopAsync(relay, Cloud.BaseUrl));
         if (licensed) CloudAnswer = (path, envelope) => { if (path == "/api/v1/shell/bootstrap" && envelope["data"] is JsonObject data) data["license"] = new JsonObject { ["status"] = "active" }; };
         var runtimePort = FreePort();
         var coreAddr = "127.0.0.1:" + FreePort();
         var socketAddr = "127.0.0.1:" + FreePort();
+        var coreUrl = "http://" + coreAddr;
+        if (relayCore)
+        {
+            coreRelay = new HttpListener();
+            coreUrl = "http://127.0.0.1:" + FreePort();
+            coreRelay.Prefixes.Add(coreUrl + "/");
+            coreRelay.Start();
+            _ = Task.Run(() => RelayLoopAsync(coreRelay, "http://" + coreAddr));
+        }
         Options = ShellHostOptions.Parse([
             "--url", "http://127.0.0.1:" + runtimePort + "/web/",
             "--cloud-url", cloudUrl,
-            "--core-url", "http://" + coreAddr,
+            "--core-url", coreUrl,
             "--core-socket-addr", socketAddr,
             "--runtime-state-dir", Path.Combine(root, "state"),
             "--no-managed-core",
@@ -63,9 +76,9 @@ internal sealed class ShellHost : IDisposable
 
     public string Url => "http://" + Options.RuntimeAddr;
 
-    public static async Task<ShellHost> StartAsync(bool withCore = true, bool licensed = false, string? root = null, params string[] extraArgs)
+    public static async Task<ShellHost> StartAsync(bool withCore = true, bool licensed = false, string? root = null, bool relayCore = false, params string[] extraArgs)
     {
-        var host = new ShellHost(root ?? Path.Combine(Path.GetTempPath(), "crabshell-tests", Guid.NewGuid().ToString("N")), withCore, licensed, extraArgs);
+        var host = new ShellHost(root ?? Path.Combine(Path.GetTempPath(), "crabshell-tests", Guid.NewGuid().ToString("N")), withCore, licensed, relayCore, extraArgs);
         await host.Server.StartAsync(CancellationToken.None);
         return host;
     }
@@ -113,20 +126,31 @@ internal sealed class ShellHost : IDisposable
         return port;
     }
 
-    private async Task RelayLoopAsync()
+    private async Task RelayLoopAsync(HttpListener listener, string target)
     {
-        while (relay.IsListening)
+        while (listener.IsListening)
         {
             HttpListenerContext context;
-            try { context = await relay.GetContextAsync(); }
+            try { context = await listener.GetContextAsync(); }
             catch { return; }
-            _ = Task.Run(() => RelayAsync(context));
+            _ = Task.Run(() => RelayAsync(context, target));
         }
     }
 
-    private async Task RelayAsync(HttpListenerContext context)
+    private async Task RelayAsync(HttpListenerContext context, string target)
     {
-        using var forward = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), Cloud.BaseUrl + context.Request.Url!.PathAndQuery);
+        if (Answer?.Invoke(context.Request.Url!.AbsolutePath) is { } own)
+        {
+            if (own.Body is not null) await WriteAsync(context, own.Status, "text/html", Encoding.UTF8.GetBytes(own.Body));
+            else
+            {
+                context.Response.ContentLength64 = 2;
+                await context.Response.OutputStream.WriteAsync(new byte[1], 0, 1);
+                context.Response.Abort();
+            }
+            return;
+        }
+        using var forward = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), target + context.Request.Url!.PathAndQuery);
         var input = new MemoryStream();
         await context.Request.InputStream.CopyToAsync(input);
         if (context.Request.HttpMethod is not ("GET" or "HEAD"))
@@ -134,16 +158,22 @@ internal sealed class ShellHost : IDisposable
             forward.Content = new ByteArrayContent(input.ToArray());
             if (context.Request.ContentType is { } type) forward.Content.Headers.TryAddWithoutValidation("Content-Type", type);
         }
-        if (context.Request.Headers["Authorization"] is { } authorization) forward.Headers.TryAddWithoutValidation("Authorization", authorization);
+        foreach (var name in new[] { "Authorization", "X-Crab-Token" })
+            if (context.Request.Headers[name] is { } value) forward.Headers.TryAddWithoutValidation(name, value);
         using var response = await Http.SendAsync(forward);
         var bytes = await response.Content.ReadAsByteArrayAsync();
-        if (CloudAnswer is { } answer && (response.Content.Headers.ContentType?.MediaType ?? "").Contains("json") && JsonNode.Parse(bytes) is JsonObject envelope)
+        if (target == Cloud.BaseUrl && CloudAnswer is { } answer && (response.Content.Headers.ContentType?.MediaType ?? "").Contains("json") && JsonNode.Parse(bytes) is JsonObject envelope)
         {
             answer(context.Request.Url.AbsolutePath, envelope);
             bytes = Encoding.UTF8.GetBytes(envelope.ToJsonString());
         }
-        context.Response.StatusCode = (int)response.StatusCode;
-        context.Response.ContentType = response.Content.Headers.ContentType?.ToString();
+        await WriteAsync(context, (int)response.StatusCode, response.Content.Headers.ContentType?.ToString(), bytes);
+    }
+
+    private static async Task WriteAsync(HttpListenerContext context, int status, string? contentType, byte[] bytes)
+    {
+        context.Response.StatusCode = status;
+        context.Response.ContentType = contentType;
         context.Response.ContentLength64 = bytes.Length;
         await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
         context.Response.Close();
@@ -155,6 +185,7 @@ internal sealed class ShellHost : IDisposable
         CoreProcess.Dispose();
         Core?.Dispose();
         relay.Close();
+        coreRelay?.Close();
         Cloud.Dispose();
         Http.Dispose();
     }

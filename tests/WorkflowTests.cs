@@ -112,6 +112,16 @@ public class WorkflowTests
         var removed = Data((await host.PostAsync("/api/workflows/published/delete", new JsonObject { ["id"] = "wf-once" })).Body);
         Assert.True(removed["removed"]!.GetValue<bool>());
         Assert.DoesNotContain(Data((await host.GetAsync("/api/workflows")).Body)["items"]!.AsArray(), w => Text(w!["workflow_id"]) == "wf-once");
+
+        // With the cloud catalog failing, the core's cached catalog is listed only for its own user.
+        host.CloudAnswer += (path, envelope) => { if (path == "/api/v1/crab/workflow/catalog") envelope["code"] = 500; };
+        var cached = Path.Combine(host.Options.CoreRuntimeDir, "workflow", "catalog.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(cached)!);
+        foreach (var (user, source) in new[] { ("u-bob", "unknown"), ("u-alice", "core_runtime_cache") })
+        {
+            File.WriteAllText(cached, new JsonObject { ["enterprise"] = "demo", ["user_id"] = user, ["items"] = new JsonArray(new JsonObject { ["workflow_id"] = "wf-cached" }) }.ToJsonString());
+            Assert.Equal(source, Text(Data((await host.GetAsync("/api/workflows")).Body)["sync_source"]));
+        }
     }
 
     [Fact]
@@ -192,7 +202,8 @@ public class WorkflowTests
     [Fact]
     public async Task ShotSequenceIsPreparedByTheCloudAndStartedOnTheCore()
     {
-        using var host = await SignedInAsync();
+        using var host = await ShellHost.StartAsync(relayCore: true);
+        await host.LoginAsync();
         var manifestID = Text(Data((await host.PostAsync("/api/video-production/manifests/plan", new JsonObject { ["title"] = "Trailer" })).Body)["manifest_id"]);
         // The cloud refuses an unapproved manifest: its status and message come back, the core gets nothing.
         Assert.Equal((409, "manifest_not_approved"), await StatusAndMsg(host.PostAsync("/api/video-production/shot-sequence/start", new JsonObject { ["manifest_id"] = manifestID })));
@@ -204,6 +215,9 @@ public class WorkflowTests
         Assert.Equal(("video/production/shot-sequence", manifestID, "Trailer"), (Text(Data(started)["path"]), Text(bootstrap["manifest"]!["manifest_id"]), Text(bootstrap["manifest"]!["title"])));
         var ledger = Data((await host.GetAsync("/api/video-production/shot-sequence")).Body)["items"]!.AsArray();
         Assert.Equal(Text(bootstrap["sequence_id"]), Text(Assert.Single(ledger)!["request"]!["bootstrap"]!["sequence_id"]));
+        // A core refusal sent with HTTP success keeps its message and fails the start.
+        host.Answer = path => path == "/pritatro/v1/video/production/shot-sequence" ? (200, """{"code":409,"msg":"sequence_refused"}""") : null;
+        Assert.Equal((502, "sequence_refused"), await StatusAndMsg(host.PostAsync("/api/video-production/shot-sequence/start", new JsonObject { ["manifest_id"] = manifestID })));
     }
 
     [Fact]

@@ -22,9 +22,11 @@ public static class ShotSequenceInput
     }
     public static (JsonNode? Result, string? Error) Complete(JsonObject? envelope, bool httpSuccess)
     {
-        // A missing data payload still counts as success and yields an empty object, so callers
-        // never receive a null Result without an Error.
-        if (!httpSuccess || envelope is null)
+        // As in Prepare, a missing code counts as 0 and both 0 and 200 are success; any other
+        // code is the core's refusal. A missing data payload still counts as success and yields
+        // an empty object, so callers never receive a null Result without an Error.
+        var code = NodeString(envelope?["code"]);
+        if (!httpSuccess || envelope is null || code is not ("" or "0" or "200"))
             return (null, FirstNonEmpty(NodeString(envelope?["msg"]), "Core 无法启动整片镜头任务。"));
         return (envelope["data"]?.DeepClone() ?? new JsonObject(), null);
     }

@@ -198,7 +198,7 @@ internal sealed class CoreProcessManager : IDisposable
             builder.Append(' ');
         }
         builder.Append(name).Append('=');
-        builder.Append(value!.Contains(' ') ? "\"" + value.Replace("\"", "\\\"") + "\"" : value);
+        builder.Append(value!.Contains(' ') ? "\"" + value.Replace("\"", "\\\"") + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\"" : value);
     }
 
     private void KillProcess()

@@ -185,8 +185,9 @@ internal sealed partial class EmbeddedShellRuntimeServer
                     }
                     await AdapterRunDispatchAsync(dispatch, CancellationToken.None).ConfigureAwait(false);
                 }
-                catch
+                catch (Exception exception)
                 {
+                    TraceLifecycle("spatial_gpu_dispatch_failed", null, exception);
                 }
             });
         }

@@ -43,6 +43,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 new JsonObject { ["cmd"] = "list_skills" },
                 TimeSpan.FromSeconds(5));
             var legacyRoot = JsonSerializer.Deserialize<JsonObject>(legacy) ?? new JsonObject();
+            // A legacy reply with an error status falls through to HTTP health.
+            if (StringEqualsAny(NodeString(legacyRoot["status"]), "error", "failed")) throw new InvalidOperationException("legacy_list_skills_failed");
             // Builds a health-shaped object from the legacy reply so callers can read
             // "supported_tools" the same way for both runtimes. If the reply has no "skills", this
             // becomes an empty array.
@@ -296,14 +298,15 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             prepareRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         prepareRequest.Content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
         // The cloud draft must succeed before CrabCore is called. If preparing fails, nothing is
-        // written to the local ledger, and the cloud's own status code is passed back.
+        // written to the local ledger, and the cloud's own status code is passed back, or 502 when
+        // the refusal came with a success status.
         using var prepareResponse = await SendCloudAsync(prepareRequest, true);
         var prepareRaw = await prepareResponse.Content.ReadAsStringAsync();
         var prepareEnvelope = JsonNode.Parse(prepareRaw) as JsonObject;
         var prepared = PritaTro.QuadeLix.Shell.ShotSequenceInput.Prepare(prepareEnvelope, prepareResponse.IsSuccessStatusCode);
         if (prepared.Item2 is not null)
         {
-            await JsonErrorAsync(context.Response, (int)prepareResponse.StatusCode, prepared.Item2);
+            await JsonErrorAsync(context.Response, prepareResponse.IsSuccessStatusCode ? 502 : (int)prepareResponse.StatusCode, prepared.Item2);
             return;
         }
         var coreBody = prepared.Item1!;
@@ -316,11 +319,11 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         var coreRaw = await coreResponse.Content.ReadAsStringAsync();
         var coreEnvelope = JsonNode.Parse(coreRaw) as JsonObject;
         // CrabCore's status code is passed through on failure, so the UI can tell a ledger error
-        // apart from a cloud draft error.
+        // apart from a cloud draft error; a refusal sent with a success status answers 502.
         var completed = PritaTro.QuadeLix.Shell.ShotSequenceInput.Complete(coreEnvelope, coreResponse.IsSuccessStatusCode);
         if (completed.Item2 is not null)
         {
-            await JsonErrorAsync(context.Response, (int)coreResponse.StatusCode, completed.Item2);
+            await JsonErrorAsync(context.Response, coreResponse.IsSuccessStatusCode ? 502 : (int)coreResponse.StatusCode, completed.Item2);
             return;
         }
         await JsonOkAsync(context.Response, completed.Item1!);

@@ -64,8 +64,9 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 continue;
             }
             // The target is the single AI runtime directory; every bundled package is merged into
-            // it, so files from different packages share one tree.
-            var targetRoot = Path.GetFullPath(options.AIRuntimeDir);
+            // it, so files from different packages share one tree. A trailing separator is dropped
+            // so the prefix test below adds exactly one.
+            var targetRoot = Path.GetFullPath(options.AIRuntimeDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             Directory.CreateDirectory(targetRoot);
             foreach (var sourceFile in Directory.EnumerateFiles(
                 sourceRoot, "*", SearchOption.AllDirectories))

@@ -34,6 +34,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
         /// </summary>
         private static JsonObject ToolResultFromFrames(JsonObject result, List<JsonObject> frames)
         {
+            var taskSucceeded = false;
             foreach (var frame in frames)
             {
                 // A daemon reports that it started and keeps running, so the result is returned as
@@ -88,6 +89,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
                     result["status"] = payload["status"]?.DeepClone() ?? "success";
                     result["result"] = payload["output"]?.DeepClone() ?? payload.DeepClone();
                     result["completed_at"] = DateTimeOffset.UtcNow.ToString("O");
+                    taskSucceeded = true;
                 }
                 else if ((frame["cmd"]?.GetValue<string>() ?? "") == "workflow_event" && (frame["event"]?.GetValue<string>() ?? "") == "workflow_finished")
                 {
@@ -106,9 +108,12 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
                     return result;
                 }
             }
-            // Thrown when no frame decided an outcome, including an empty list, unless a
-            // task_success frame was seen; that case falls through here as well, since only its
-            // branch does not return.
+            // A task_success frame with no later deciding frame keeps the result it recorded;
+            // with no deciding frame at all, including an empty list, this throws.
+            if (taskSucceeded)
+            {
+                return result;
+            }
             throw new InvalidOperationException("legacy_dispatch_no_final_result");
         }
 
@@ -513,6 +518,17 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
             }
             catch (Exception error) when (error is OperationCanceledException || error is IOException || error is ObjectDisposedException)
             {
+                // A download that timed out or broke still ends the local response: with a 502
+                // while it can take a status, else by dropping the connection.
+                try
+                {
+                    response.StatusCode = (int)HttpStatusCode.BadGateway;
+                    response.Close();
+                }
+                catch
+                {
+                    response.Abort();
+                }
             }
             catch
             {

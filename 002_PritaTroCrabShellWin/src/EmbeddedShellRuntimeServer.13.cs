@@ -420,16 +420,16 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
     }
 
     /// <summary>
-    /// Ownership passes if either the enterprise or the user matches; a match on only one of them
-    /// is enough, and both being empty fails.
+    /// Ownership needs the projection's user to match; an enterprise it names must match too, so
+    /// another user of the same enterprise never passes, and a missing user fails.
     /// </summary>
     private bool WorkflowProjectionBelongsToCurrentIdentity(JsonObject root, string userID)
     {
         var enterprise = SessionString("enterprise_code");
         var owner = FirstNonEmpty(NodeString(root["enterprise"]), NodeString(root["enterprise_code"]), NodeString(root["identity"]?["enterprise_code"]), NodeString(root["raw"]?["enterprise_code"]));
         var user = FirstNonEmpty(NodeString(root["user_id"]), NodeString(root["request"]?["user_id"]), NodeString(root["identity"]?["user_id"]), NodeString(root["reference"]?["user_id"]), NodeString(root["definition"]?["user_id"]));
-        return owner.Length > 0 && string.Equals(owner, enterprise, StringComparison.OrdinalIgnoreCase)
-            || user.Length > 0 && string.Equals(user, userID, StringComparison.OrdinalIgnoreCase);
+        return (owner.Length == 0 || string.Equals(owner, enterprise, StringComparison.OrdinalIgnoreCase))
+            && user.Length > 0 && string.Equals(user, userID, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool WorkflowDetailMatches(JsonObject root, string workflowID, string jobID, string workflowName)

@@ -68,6 +68,12 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 frame = await pendingFrameTask.WaitAsync(remaining, cts.Token);
                 pendingFrameTask = null;
             }
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
+            {
+                // The token, started before connect and write, can end before the loop deadline;
+                // that is the deadline too.
+                break;
+            }
             catch (EndOfStreamException exc)
             {
                 // A dropped connection restarts the core before reporting, so the next exchange

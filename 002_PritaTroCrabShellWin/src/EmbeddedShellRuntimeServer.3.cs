@@ -76,7 +76,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             FileName = "explorer.exe",
             Arguments = "/select,\"" + artifactPath + "\"",
             UseShellExecute = true,
-        });
+        })?.Dispose();
         await JsonOkAsync(context.Response, new JsonObject
         {
             ["artifact_ref"] = artifactPath,

@@ -657,7 +657,9 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         timeout.CancelAfter(TimeSpan.FromMinutes(2));
         using var response = await adapterHttp.SendAsync(request, timeout.Token);
         var raw = await response.Content.ReadAsStringAsync(timeout.Token);
-        var envelope = JsonNode.Parse(raw) as JsonObject;
+        JsonObject? envelope;
+        try { envelope = JsonNode.Parse(raw) as JsonObject; }
+        catch (System.Text.Json.JsonException) { envelope = null; }
         // Non-success HTTP codes, unparseable bodies and envelopes whose code is not "0" all
         // return a failed result instead of throwing, so one failing service does not stop
         // recovery of the others.

@@ -79,7 +79,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         {
             // The caller's query string is passed through to the cloud unchanged.
             var query = context.Request.Url?.Query ?? "";
-            var cloud = await CloudGetEnvelopeAsync("/api/v1/applications/catalog" + query, SessionString("session_token")) ?? new JsonObject();
+            // A reply with no envelope is a failure, so it never replaces the stored catalog.
+            var cloud = await CloudGetEnvelopeAsync("/api/v1/applications/catalog" + query, SessionString("session_token")) is { Count: > 0 } envelope ? envelope : throw new InvalidDataException("application_catalog_response_invalid");
             // The session can change while the cloud call is awaited. Storing this response after
             // a sign-out or account switch would pin one user's catalog onto the next, so the
             // request fails with 502 instead.
@@ -194,9 +195,10 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             var cloud = await CloudGetEnvelopeAsync(
                 "/api/v1/applications/catalog?instance_code=" + Uri.EscapeDataString(instanceCode),
                 token);
-            // The result is discarded if the user signed out or the identity changed during the
-            // request. Errors are swallowed because this is a background refresh.
-            if (cloud is null || !SessionBool("logged_in") || catalogIdentity != ApplicationUIIdentity()) return;
+            // The result is discarded if it holds no envelope, or if the user signed out or the
+            // identity changed during the request. Errors are swallowed because this is a
+            // background refresh.
+            if (cloud is null or { Count: 0 } || !SessionBool("logged_in") || catalogIdentity != ApplicationUIIdentity()) return;
             StoreApplicationCatalogProjection(cloud);
         }
         catch { }

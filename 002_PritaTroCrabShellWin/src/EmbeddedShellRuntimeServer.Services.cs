@@ -52,12 +52,12 @@ namespace PritaTro.CrabShellWin
                 if (instance.Length > 0 && token.Length > 0)
                 {
                     catalog = await CloudGetEnvelopeAsync($"/api/v1/applications/catalog?instance_code={Uri.EscapeDataString(instance)}", token);
-                    if (catalog != null)
+                    if (catalog is { Count: > 0 })
                     {
                         StoreApplicationCatalogProjection(catalog);
                     }
                 }
-                if (catalog == null) catalog = CurrentApplicationCatalogProjection();
+                if (catalog is null or { Count: 0 }) catalog = CurrentApplicationCatalogProjection();
                 if (catalog != null && enterprise.Length > 0 && instance.Length > 0)
                 {
                     var installations = (catalog["installations"] as JsonArray)?.OfType<JsonObject>().ToArray() ?? [];
@@ -84,7 +84,9 @@ namespace PritaTro.CrabShellWin
                                 updatedApps.Add(appId);
                             }
                         }
-                        catch { }
+                        // In an update of every application a failed one is skipped; asked for by
+                        // name, its failure is reported as 502 by the catch below.
+                        catch when (targetAppId.Length == 0) { }
                     }
                 }
                 bool skillsSynced = false;

@@ -134,7 +134,7 @@ string raw=await response.Content.ReadAsStringAsync();
 // The identity is rechecked after the core responds and before any result is forwarded, so a
 // receipt is never returned to a different session.
 RequireApplicationLaunchIdentity(identity);
-var envelope=JsonNode.Parse(raw) as JsonObject;
+JsonObject? envelope;try{envelope=JsonNode.Parse(raw) as JsonObject;}catch(System.Text.Json.JsonException){envelope=null;}
 // A non-success status is relayed with the core's own status code and msg. A success response must
 // still carry code "0" and a data object to be accepted.
 if(!response.IsSuccessStatusCode)throw new WorkflowV1ProxyException((int)response.StatusCode,NodeString(envelope?["msg"]));

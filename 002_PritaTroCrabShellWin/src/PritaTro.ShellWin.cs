@@ -154,7 +154,10 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         // may have disposed this object during takeover while the Edge window
         // remained alive; reusing that object left a closed HttpListener bound
         // to the well-known port even though the native window was still open.
-        if (loopTask is not null)
+        // Only a live accept loop on a listening listener returns at once; after
+        // one that ended, faulted or was disposed, the start runs again and binds
+        // or reports its failure.
+        if (listener.IsListening && loopTask is { IsCompleted: false })
         {
             return;
         }

@@ -182,7 +182,10 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                     // nodes pointing anywhere else are left as they are.
                     if (full.StartsWith(codexRuns, StringComparison.OrdinalIgnoreCase) && File.Exists(full) && new[] { ".png", ".jpg", ".jpeg", ".webp" }.Contains(extension)) {
                         if (!finalized.TryGetValue(full, out var data)) {
-                        var runtimeDir = Path.GetFullPath(options.CoreRuntimeDir.Trim());
+                        // A relative runtime directory resolves against the application base
+                        // directory, as in the upload check that later reads these references.
+                        var configuredRuntimeDir = options.CoreRuntimeDir.Trim();
+                        var runtimeDir = Path.GetFullPath(Path.IsPathFullyQualified(configuredRuntimeDir) ? configuredRuntimeDir : Path.Combine(AppContext.BaseDirectory, configuredRuntimeDir));
                         var artifactDir = Path.Combine(runtimeDir, "artifacts", "generated-images");
                         Directory.CreateDirectory(artifactDir);
                         var destination = Path.Combine(artifactDir, Guid.NewGuid().ToString("N") + extension);

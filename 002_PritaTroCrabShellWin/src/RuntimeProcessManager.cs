@@ -121,8 +121,9 @@ internal sealed class RuntimeProcessManager : IDisposable
 
     private static string QuoteArg(string value)
     {
-        // Only values with spaces are quoted; embedded quotes are escaped only inside that branch.
-        return value.Contains(' ') ? "\"" + value.Replace("\"", "\\\"") + "\"" : value;
+        // Only values with spaces are quoted; embedded quotes are escaped only inside that branch,
+        // and trailing backslashes are doubled so the closing quote is not escaped.
+        return value.Contains(' ') ? "\"" + value.Replace("\"", "\\\"") + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\"" : value;
     }
 
     private static void AppendArg(StringBuilder builder, string name, string? value)
