@@ -146,10 +146,10 @@ internal sealed class CoreProcessManager : IDisposable
     private string BuildCoreArgs()
     {
         var args = new StringBuilder(options.CoreArgs.Trim());
-        AppendArg(args, "--addr", options.CoreAddr);
-        AppendArg(args, "--socket-addr", options.CrabCoreSocketAddr);
-        AppendArg(args, "--runtime-addr", options.RuntimeAddr);
-        AppendArg(args, "--state-dir", options.CoreRuntimeDir);
+        RuntimeProcessManager.AppendArg(args, "--addr", options.CoreAddr);
+        RuntimeProcessManager.AppendArg(args, "--socket-addr", options.CrabCoreSocketAddr);
+        RuntimeProcessManager.AppendArg(args, "--runtime-addr", options.RuntimeAddr);
+        RuntimeProcessManager.AppendArg(args, "--state-dir", options.CoreRuntimeDir);
         return args.ToString();
     }
 
@@ -185,20 +185,6 @@ internal sealed class CoreProcessManager : IDisposable
             // Any failure counts as not ready so the poll loop keeps trying.
             return false;
         }
-    }
-
-    private static void AppendArg(StringBuilder builder, string name, string? value)
-    {
-        if (string.IsNullOrWhiteSpace(value))
-        {
-            return;
-        }
-        if (builder.Length > 0)
-        {
-            builder.Append(' ');
-        }
-        builder.Append(name).Append('=');
-        builder.Append(value!.Contains(' ') ? "\"" + value.Replace("\"", "\\\"") + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\"" : value);
     }
 
     private void KillProcess()

@@ -126,7 +126,7 @@ internal sealed class RuntimeProcessManager : IDisposable
         return value.Contains(' ') ? "\"" + value.Replace("\"", "\\\"") + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\"" : value;
     }
 
-    private static void AppendArg(StringBuilder builder, string name, string? value)
+    internal static void AppendArg(StringBuilder builder, string name, string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
