@@ -234,7 +234,7 @@ public sealed partial class CoreServer
             ["enterprise_code"] = Str(request["enterprise_code"]), ["user_id"] = Str(request["user_id"]),
             ["message"] = "", ["progress_percent"] = 0, ["progress_sequence"] = 0, ["progress_events"] = new JsonArray(), ["result"] = new JsonObject(),
             ["request"] = new JsonObject { ["python"] = new JsonObject { ["parameters"] = parameters.DeepClone() } },
-            // What the shell's rerun reads back (Program.cs:238-255).
+            // What the shell's rerun reads back (RuntimeJobRerunAsync in EmbeddedShellRuntimeServer.RuntimeJobs.cs).
             ["raw"] = new JsonObject { ["request"] = new JsonObject
             {
                 ["tool_name"] = skillCode, ["executor_type"] = cloud ? "cloud_skill" : "local_skill",
