@@ -23,7 +23,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
     {
         try
         {
-            var frame = await SendSocketJsonAsync(95, new JsonObject { ["cmd"] = "health" }, TimeSpan.FromSeconds(5));
+            var frame = await SendSocketJsonAsync(LegacyResponsePacketType, new JsonObject { ["cmd"] = "health" }, TimeSpan.FromSeconds(5));
             var result = JsonSerializer.Deserialize<JsonObject>(frame) ?? new JsonObject();
             // A socket reply without status "success" or without an object payload is not an error
             // here. It falls through to the legacy probe, just like a thrown exception does.
@@ -39,7 +39,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         try
         {
             var legacy = await SendSocketJsonAsync(
-                95,
+                LegacyResponsePacketType,
                 new JsonObject { ["cmd"] = "list_skills" },
                 TimeSpan.FromSeconds(5));
             var legacyRoot = JsonSerializer.Deserialize<JsonObject>(legacy) ?? new JsonObject();
@@ -291,7 +291,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         }
         if (ensureCoreAsync is not null) await ensureCoreAsync(CancellationToken.None);
         var payload = await ReadJsonObjectAsync(context.Request);
-        using var prepareRequest = new HttpRequestMessage(HttpMethod.Post, CloudUri("/api/v1/video-production/shot-sequence/prepare"));
+        using var prepareRequest = new HttpRequestMessage(HttpMethod.Post, CloudUri(PritaTro.QuadeLix.Shell.ShotSequenceInput.PreparePath));
         prepareRequest.Headers.ConnectionClose = true;
         var token = SessionString("session_token");
         if (!string.IsNullOrWhiteSpace(token))
@@ -304,13 +304,13 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         var prepareRaw = await prepareResponse.Content.ReadAsStringAsync();
         var prepareEnvelope = JsonNode.Parse(prepareRaw) as JsonObject;
         var prepared = PritaTro.QuadeLix.Shell.ShotSequenceInput.Prepare(prepareEnvelope, prepareResponse.IsSuccessStatusCode);
-        if (prepared.Item2 is not null)
+        if (prepared.Error is not null)
         {
-            await JsonErrorAsync(context.Response, prepareResponse.IsSuccessStatusCode ? 502 : (int)prepareResponse.StatusCode, prepared.Item2);
+            await JsonErrorAsync(context.Response, prepareResponse.IsSuccessStatusCode ? 502 : (int)prepareResponse.StatusCode, prepared.Error);
             return;
         }
-        var coreBody = prepared.Item1!;
-        using var coreRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(options.CrabCoreUrl.TrimEnd('/') + "/pritatro/v1/video/production/shot-sequence"));
+        var coreBody = prepared.Result!;
+        using var coreRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(options.CrabCoreUrl.TrimEnd('/') + PritaTro.QuadeLix.Shell.ShotSequenceInput.CorePath));
         coreRequest.Headers.ConnectionClose = true;
         var desktopToken = Environment.GetEnvironmentVariable("WINCRAB_DESKTOP_TOKEN");
         if (!string.IsNullOrWhiteSpace(desktopToken)) coreRequest.Headers.TryAddWithoutValidation("X-Crab-Token", desktopToken.Trim());
@@ -321,12 +321,12 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         // CrabCore's status code is passed through on failure, so the UI can tell a ledger error
         // apart from a cloud draft error; a refusal sent with a success status answers 502.
         var completed = PritaTro.QuadeLix.Shell.ShotSequenceInput.Complete(coreEnvelope, coreResponse.IsSuccessStatusCode);
-        if (completed.Item2 is not null)
+        if (completed.Error is not null)
         {
-            await JsonErrorAsync(context.Response, coreResponse.IsSuccessStatusCode ? 502 : (int)coreResponse.StatusCode, completed.Item2);
+            await JsonErrorAsync(context.Response, coreResponse.IsSuccessStatusCode ? 502 : (int)coreResponse.StatusCode, completed.Error);
             return;
         }
-        await JsonOkAsync(context.Response, completed.Item1!);
+        await JsonOkAsync(context.Response, completed.Result!);
     }
 
     private static bool IsCloudSkillExecution(string executorType, string domainCode)

@@ -43,7 +43,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         try {
             // A background run only waits 15 seconds for the core to accept it; a foreground run
             // waits for the whole skill timeout plus margin.
-            var frames = await SendSocketJsonFramesAsync(95, new JsonObject {
+            var frames = await SendSocketJsonFramesAsync(LegacyResponsePacketType, new JsonObject {
                 ["cmd"] = "run_skill", ["enterprise_code"] = dispatch["enterprise_code"]?.DeepClone(), ["user_id"] = dispatch["user_id"]?.DeepClone(),
                 ["skill_code"] = skillCode, ["execution_scope"] = executionScope, ["session_id"] = taskID, ["invocation_id"] = taskID + ".invoke", ["timeout_seconds"] = skillTimeoutSeconds,
                 ["execution_type"] = background ? "batch_progressive" : "transient", ["background"] = background,
@@ -295,7 +295,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             ["task_name"] = TrimOrDefault(request["workflow_name"], workflowID), ["job_id"] = TrimOrDefault(request["job_id"], workflowID), ["trigger_type"] = "manual",
             ["parameters"] = request["parameters"]?.DeepClone() ?? new JsonObject(), ["workflow"] = new JsonObject { ["workflow_id"] = workflowID, ["tasks"] = request["tasks"]?.DeepClone() ?? new JsonArray() } } };
         // Workflow runs wait a fixed 120 seconds, no matter how long their tasks take.
-        var frames = await SendSocketJsonFramesAsync(95, payload, TimeSpan.FromSeconds(120));
+        var frames = await SendSocketJsonFramesAsync(LegacyResponsePacketType, payload, TimeSpan.FromSeconds(120));
         return ToolResultFromFrames(new JsonObject { ["protocol_version"] = "pritatro.ai_task_tool_result.v1", ["domain_code"] = "desktop.workflow", ["task_id"] = "workflow-" + workflowID + "-" + DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmss.fffffff"), ["task_code"] = "desktop.workflow.run", ["tool_name"] = "desktop.workflow.run", ["status"] = "running", ["result"] = new JsonObject { ["workflow_id"] = workflowID } }, frames);
     }
 }

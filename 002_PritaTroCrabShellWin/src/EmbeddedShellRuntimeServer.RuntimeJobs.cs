@@ -49,7 +49,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
         }
         // Uses socket frame type 95, the same type as the other runtime commands, and sends a copy
         // of the payload so the caller's object is not attached to a second parent.
-        var frame = await SendSocketJsonAsync((byte)95, new JsonObject{
+        var frame = await SendSocketJsonAsync(LegacyResponsePacketType, new JsonObject{
             ["cmd"]="schedule_upsert",
             ["payload"]=payload.DeepClone()
         }, TimeSpan.FromSeconds(30));
@@ -327,7 +327,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 ["reason"]=FirstNonEmpty(NodeString(input["reason"]), "user_runtime_job_control"),
                 ["input_data"]=inputData
             };
-            var result = await SendSocketJsonAsync((byte)95, payload, TimeSpan.FromSeconds(10));
+            var result = await SendSocketJsonAsync(LegacyResponsePacketType, payload, TimeSpan.FromSeconds(10));
             await JsonOkAsync(context.Response, result);
         }
         catch(Exception ex)
@@ -345,7 +345,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
     {
         var jobs = new JsonArray();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var snapshot = await SendSocketJsonAsync((byte)95, new JsonObject{
+        var snapshot = await SendSocketJsonAsync(LegacyResponsePacketType, new JsonObject{
             ["cmd"]="query_active_jobs",
             ["enterprise_code"]=SessionString("enterprise_code"),
             ["user_id"]=SessionString("user_id")

@@ -416,7 +416,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         {
             // Starts the core if needed before the socket query; this wait is not cancellable.
             if (ensureCoreAsync != null) await ensureCoreAsync(CancellationToken.None);
-            var frames = await SendSocketJsonFramesAsync(0x5f, new JsonObject
+            var frames = await SendSocketJsonFramesAsync(LegacyResponsePacketType, new JsonObject
             {
                 ["cmd"] = "query_skill_job",
                 ["job_id"] = jobID,

@@ -66,7 +66,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             };
             // The message is sent without waiting for a reply, so the "accepted" status only means
             // it was sent, not that init ran.
-            await SendSocketJsonNoWaitAsync(128, payload, TimeSpan.FromSeconds(5));
+            await SendSocketJsonNoWaitAsync(DefaultPacketType, payload, TimeSpan.FromSeconds(5));
             await JsonOkAsync(context.Response, new JsonObject
             {
                 ["schema"] = "wincrabshell.skill_init_result.v1",
@@ -171,7 +171,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         }
         // The msg_id carries the UTC time to seven fractional digits, and the call waits up to 30
         // seconds for the reply.
-        var response = await SendSocketJsonAsync(95, new JsonObject
+        var response = await SendSocketJsonAsync(LegacyResponsePacketType, new JsonObject
         {
             ["cmd"] = "acquire_skill",
             ["skill_code"] = skillCode.Trim(),
@@ -195,7 +195,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
 
     private async Task<JsonObject> SocketRefreshSkillsAsync()
     {
-        var response = await SendSocketJsonAsync(95, new JsonObject
+        var response = await SendSocketJsonAsync(LegacyResponsePacketType, new JsonObject
         {
             ["cmd"] = "refresh_skills",
             ["msg_id"] = "crabshell-refresh-skills-" + DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmss.fffffff")
@@ -216,7 +216,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
 
     private async Task<JsonObject> SocketRefreshWorkflowsAsync()
     {
-        var response = await SendSocketJsonAsync(95, new JsonObject
+        var response = await SendSocketJsonAsync(LegacyResponsePacketType, new JsonObject
         {
             ["cmd"] = "refresh_workflows",
             ["msg_id"] = "crabshell-refresh-workflows-" + DateTimeOffset.UtcNow.ToString("yyyyMMddHHmmss.fffffff")

@@ -340,7 +340,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 ["cmd"] = "update_avatar",
                 ["payload"] = payload,
             };
-            var result = await SendSocketJsonAsync(95, request, TimeSpan.FromSeconds(10));
+            var result = await SendSocketJsonAsync(LegacyResponsePacketType, request, TimeSpan.FromSeconds(10));
             var status = NodeString(result["status"]);
             // Both "success" and "accepted" from the core count as success; anything else is
             // reported with the core's own message when it gives one.
@@ -379,7 +379,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             {
                 ["cmd"] = "list_avatars",
             };
-            var result = await SendSocketJsonAsync(95, request, TimeSpan.FromSeconds(10));
+            var result = await SendSocketJsonAsync(LegacyResponsePacketType, request, TimeSpan.FromSeconds(10));
             var status = NodeString(result["status"]);
             if (!StringEqualsAny(status, "success", "accepted"))
             {
@@ -453,7 +453,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         {
             // Fire-and-forget send: "accepted" below only means the callback was handed to the
             // core, not that the workflow step ran.
-            await SendSocketJsonNoWaitAsync(84, callback, TimeSpan.FromSeconds(5));
+            await SendSocketJsonNoWaitAsync(AuthCallbackPacketType, callback, TimeSpan.FromSeconds(5));
             await JsonOkAsync(context.Response, new JsonObject
             {
                 ["schema"] = schema,

@@ -203,20 +203,18 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
         /// </summary>
         private async Task<List<JsonObject>> SendSocketJsonFramesAsync(byte packetType, JsonObject payload, TimeSpan timeout, bool singleFrame = false, bool includeStreams = false)
         {
-            const int maxBodyLen = 32 * 1024 * 1024;
             using var timeoutCts = new CancellationTokenSource(timeout);
             using TcpClient client = new();
             await client.ConnectAsync(options.SocketAddr.Address, options.SocketAddr.Port, timeoutCts.Token);
             using NetworkStream networkStream = client.GetStream();
             Stream stream = networkStream;
-            var body = payload.ToJsonString();
-            var bodyBytes = Encoding.UTF8.GetBytes(body);
+            var bodyBytes = Encoding.UTF8.GetBytes(payload.ToJsonString());
             // The same 32 MiB limit the decoder applies on the reading side.
-            if (bodyBytes.Length > maxBodyLen)
+            if (bodyBytes.Length > MaxFrameBody)
             {
                 throw new InvalidDataException("socket_payload_too_large");
             }
-            var frame = EncodeFrame((byte)packetType, bodyBytes);
+            var frame = EncodeFrame(packetType, bodyBytes);
             await stream.WriteAsync(frame, timeoutCts.Token);
             await stream.FlushAsync(timeoutCts.Token);
             List<JsonObject> responses = [];
@@ -304,7 +302,6 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
 
         private static async Task<JsonNode> DecodeFrameAsync(Stream stream, CancellationToken cancellationToken)
         {
-            const uint MaxBodyLen = 32 * 1024 * 1024;
             // The four header bytes must match what EncodeFrame writes, and the next four hold the
             // big-endian body length.
             var header = await ReadExactlyAsync(stream, 8, cancellationToken);
@@ -315,7 +312,7 @@ sealed partial class EmbeddedShellRuntimeServer : IDisposable
             var bodyLen = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(4, 4));
             // A zero length is rejected because every body holds at least the type byte; the 32
             // MiB cap bounds the buffer allocated from an untrusted header.
-            if (bodyLen == 0 || bodyLen > MaxBodyLen)
+            if (bodyLen == 0 || bodyLen > MaxFrameBody)
             {
                 throw new InvalidOperationException("invalid_socket_frame_length");
             }

@@ -46,7 +46,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             if (input["input"] is JsonObject inputData) payload["input_data"] = inputData.DeepClone();
             // The engine command is sent before the cloud update, so a failed engine call leaves
             // the cloud status unchanged.
-            var result = await SendSocketJsonAsync(95, payload, TimeSpan.FromSeconds(10));
+            var result = await SendSocketJsonAsync(LegacyResponsePacketType, payload, TimeSpan.FromSeconds(10));
             JsonObject? cloudStatus = null;
             JsonObject? refreshResult = null;
             // Only enable and disable are mirrored to the cloud and followed by a refresh of the
@@ -226,11 +226,9 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         // command is inferred from the payload rather than from the outer object.
         if (input["payload"] is JsonObject payload)
         {
-            var cmd = FirstNonEmpty(NodeString(input["cmd"]), InferWorkflowPublishCommand(payload));
-            return new JsonObject { ["cmd"] = cmd, ["payload"] = payload.DeepClone() };
+            return new JsonObject { ["cmd"] = FirstNonEmpty(NodeString(input["cmd"]), InferWorkflowPublishCommand(payload)), ["payload"] = payload.DeepClone() };
         }
-        var inferred = InferWorkflowPublishCommand(input);
-        return new JsonObject { ["cmd"] = inferred, ["payload"] = input.DeepClone() };
+        return new JsonObject { ["cmd"] = InferWorkflowPublishCommand(input), ["payload"] = input.DeepClone() };
     }
 
     private JsonObject BuildWorkflowTransportEnvelope(JsonObject envelope)
@@ -362,10 +360,9 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             ["status"] = "active",
             ["definition"] = envelope.DeepClone()
         };
-        var data = await CloudPostFlexibleEnvelopeAsync("/api/v1/admin/workflows", SessionString("session_token"), request);
         // A null cloud response is turned into an exception, so callers always get an object or a
         // failure.
-        return data ?? throw new InvalidOperationException("workflow_cloud_publish_empty_response");
+        return await CloudPostFlexibleEnvelopeAsync("/api/v1/admin/workflows", SessionString("session_token"), request) ?? throw new InvalidOperationException("workflow_cloud_publish_empty_response");
     }
 
     private async Task<JsonObject> DeleteWorkflowFromCrabCloudAsync(string workflowID)
@@ -375,8 +372,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         workflowID = workflowID.Trim();
         if (workflowID.Length == 0) throw new InvalidOperationException("workflow_delete_id_required");
         var path = "/api/v1/admin/workflows?workflow_id=" + Uri.EscapeDataString(workflowID);
-        var data = await CloudDeleteFlexibleEnvelopeAsync(path, SessionString("session_token"));
-        return data ?? throw new InvalidOperationException("workflow_cloud_delete_empty_response");
+        return await CloudDeleteFlexibleEnvelopeAsync(path, SessionString("session_token")) ?? throw new InvalidOperationException("workflow_cloud_delete_empty_response");
     }
 
     private async Task<JsonObject> SetWorkflowStatusInCrabCloudAsync(string workflowID, string status)
@@ -391,8 +387,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             ["workflow_id"] = workflowID,
             ["status"] = status
         };
-        var data = await CloudPostFlexibleEnvelopeAsync("/api/v1/admin/workflows/status", SessionString("session_token"), request);
-        return data ?? throw new InvalidOperationException("workflow_cloud_status_empty_response");
+        return await CloudPostFlexibleEnvelopeAsync("/api/v1/admin/workflows/status", SessionString("session_token"), request) ?? throw new InvalidOperationException("workflow_cloud_status_empty_response");
     }
 
     private JsonObject SaveWorkflowTemplate(string name, JsonObject envelope)
