@@ -63,8 +63,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         }
         var allowedApplicationIDs = CurrentAuthorizedApplicationIDs();
         // With no application list from core sync, the applications pinned in a still-valid
-        // projection serve as the fallback. This set is replaced at line 78 once the cloud
-        // answers, so it only holds the earlier state up to that point.
+        // projection serve as the fallback. This set is replaced once the cloud answers, so it
+        // only holds the earlier state up to that point.
         if (allowedApplicationIDs.Count == 0 &&
             CurrentApplicationCatalogProjection() is not null &&
             SessionObject("application_catalog_projection")?["application_ids"] is JsonArray projectedApplications)
@@ -297,7 +297,8 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             string.Equals(NodeString(cached["session_generation"]), generation, StringComparison.Ordinal))
         {
             // A matching cloud-sourced projection is kept, and its epoch is moved to the current
-            // one. This keeps the epoch comparison at line 98 from dropping it on the next read.
+            // one. This keeps the epoch comparison in CurrentApplicationCatalogProjection from
+            // dropping it on the next read.
             if (epoch.Length > 0) cached["authorization_epoch"] = epoch;
             return;
         }
@@ -351,8 +352,9 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         {
             visibleApplications.Add(applicationID);
         }
-        // The rebuilt projection has no authority_source. That makes the epoch required at line
-        // 98, and line 157 will still trigger a fresh cloud fetch.
+        // The rebuilt projection has no authority_source. That makes the epoch required in
+        // CurrentApplicationCatalogProjection, and SynchronizeApplicationCatalogProjectionAsync
+        // will still trigger a fresh cloud fetch.
         session["application_catalog_projection"] = new JsonObject
         {
             ["enterprise_code"] = enterprise,
