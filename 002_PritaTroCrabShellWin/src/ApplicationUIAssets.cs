@@ -27,9 +27,9 @@ internal static class ApplicationUIAssets
         if(installations.Length!=1||installations[0]["enabled"]?.GetValue<bool>()!=true||Text(installations[0]["enterprise_code"])!=enterprise||string.IsNullOrWhiteSpace(Text(installations[0]["instance_code"]))||Text(installations[0]["instance_code"])!=instance)throw new System.InvalidOperationException("application_ui_installation_scope_invalid");
         var version=Text(installations[0]["application_version"]); if(!ValidPath(version)||version.Contains('/'))throw new System.InvalidOperationException("application_ui_identity_invalid");
         if(catalog["authorizations"]?[$"{applicationID}@{version}"]?.GetValue<bool>()!=true)throw new System.InvalidOperationException("application_ui_not_authorized");
-        var manifest=(catalog["items"] as JsonArray)?.OfType<JsonObject>().Select(i=>i["manifest"] as JsonObject).Where(m=>m!=null&&Text(m["application_id"])==applicationID&&Text(m["version"])==version).ToArray()??System.Array.Empty<JsonObject>();
-        if(manifest.Length!=1)throw new System.InvalidOperationException("application_ui_manifest_unavailable");
-        return manifest[0].DeepClone().AsObject();
+        var manifests=(catalog["items"] as JsonArray)?.OfType<JsonObject>().Select(i=>i["manifest"] as JsonObject).Where(m=>m!=null&&Text(m["application_id"])==applicationID&&Text(m["version"])==version).ToArray()??System.Array.Empty<JsonObject>();
+        if(manifests.Length!=1)throw new System.InvalidOperationException("application_ui_manifest_unavailable");
+        return manifests[0].DeepClone().AsObject();
     }
     /// <summary>
     /// Checks the bundle shape only; it reads no files.

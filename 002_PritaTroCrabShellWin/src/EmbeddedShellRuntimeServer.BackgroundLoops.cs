@@ -389,15 +389,15 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             return;
         }
         try {
-            var @managed = ManagedLocalServiceSkills();
-            if (@managed.Length == 0) {
+            var managedSkills = ManagedLocalServiceSkills();
+            if (managedSkills.Length == 0) {
                 return;
             }
             if (ensureCoreAsync is not null) {
                 await ensureCoreAsync(cancellationToken);
             }
             var receipts = new JsonArray();
-            foreach (var skill in @managed) {
+            foreach (var skill in managedSkills) {
                 cancellationToken.ThrowIfCancellationRequested();
                 var skillCode = NodeString(skill["skill_code"]);
                 var lifecycle = skill["lifecycle"] as JsonObject ??

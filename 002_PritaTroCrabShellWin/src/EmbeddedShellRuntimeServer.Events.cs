@@ -259,8 +259,7 @@ internal sealed partial class EmbeddedShellRuntimeServer
 
     private static async Task WriteSseAsync(HttpListenerResponse response, JsonObject evt)
     {
-        var json = evt.ToJsonString();
-        var bytes = Encoding.UTF8.GetBytes("event: message\ndata: " + json + "\n\n");
+        var bytes = Encoding.UTF8.GetBytes("event: message\ndata: " + evt.ToJsonString() + "\n\n");
         await response.OutputStream.WriteAsync(bytes).ConfigureAwait(false);
         await response.OutputStream.FlushAsync().ConfigureAwait(false);
     }

@@ -85,8 +85,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         // text, so the same key always maps to the same id.
         var keyId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(publicKey))).ToLowerInvariant()[..32];
         var path = $"/api/v1/shell/proxy/keys?desktop_instance_code={Uri.EscapeDataString(instanceCode)}&key_id={Uri.EscapeDataString(keyId)}";
-        var relay = await CloudGetEnvelopeAsync(path, sessionToken);
-        JsonObject envelope = relay;
+        var envelope = await CloudGetEnvelopeAsync(path, sessionToken);
         // The grant list may sit at the top level or under "data"; only the first object in it is
         // checked.
         var items = envelope?["items"] as JsonArray ?? envelope?["data"]?["items"] as JsonArray;
@@ -110,8 +109,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             while (DateTimeOffset.UtcNow < deadline)
             {
                 await Task.Delay(TimeSpan.FromSeconds(2));
-                relay = await CloudGetEnvelopeAsync(path, sessionToken);
-                envelope = relay;
+                envelope = await CloudGetEnvelopeAsync(path, sessionToken);
                 items = envelope?["items"] as JsonArray ?? envelope?["data"]?["items"] as JsonArray;
                 grant = items?.OfType<JsonObject>().FirstOrDefault();
                 if (grant?["applied"]?.GetValue<bool>() == true)

@@ -178,11 +178,11 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
         var installed = new JsonArray();
         if (catalog == null) return (pending, installed);
 
-        var appCode = SessionString("enterprise_code");
+        var enterpriseCode = SessionString("enterprise_code");
         var instanceCode = NodeString(SessionObject("binding")?["instance"]?["instance_code"]);
         // Without both an enterprise code and an instance code no manifest can be resolved, so the
         // result is two empty lists.
-        if (appCode.Length == 0 || instanceCode.Length == 0) return (pending, installed);
+        if (enterpriseCode.Length == 0 || instanceCode.Length == 0) return (pending, installed);
 
         var baseline = LoadOtaBaseline();
         var appsBaseline = baseline["applications"] as JsonObject ?? new JsonObject();
@@ -200,7 +200,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
 
             try
             {
-                var manifest = ApplicationUIAssets.ResolveInstalledManifest(catalog, appId, appCode, instanceCode);
+                var manifest = ApplicationUIAssets.ResolveInstalledManifest(catalog, appId, enterpriseCode, instanceCode);
                 var targetVersion = ApplicationUIAssets.Text(manifest["version"]);
                 var appName = FirstNonEmpty(ApplicationUIAssets.Text(manifest["name"]), ApplicationUIAssets.Text(manifest["title"]), appId);
                 var bundle = manifest["entry"]?["asset_bundle"] as JsonObject;
@@ -215,15 +215,14 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
                 var currentStateBaseline = NodeString(appsBaseline[appId]);
                 var currentExactState = $"{targetVersion}@{targetBundleVersion}";
 
-                var appResult = new JsonObject
+                installed.Add(new JsonObject
                 {
                     ["application_id"] = appId,
                     ["title"] = appName,
                     ["version"] = targetVersion,
                     ["bundle_version"] = targetBundleVersion,
                     ["locally_ready"] = assetReady
-                };
-                installed.Add(appResult);
+                });
                 if (!assetReady)
                 {
                     pending.Add(new JsonObject
@@ -325,9 +324,9 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
     private void RecordCurrentStateAsOtaBaseline(JsonObject? catalog)
     {
         if (catalog == null) return;
-        string appCode = SessionString("enterprise_code");
+        string enterpriseCode = SessionString("enterprise_code");
         string instanceCode = NodeString(SessionObject("binding")?["instance"]?["instance_code"]);
-        if (appCode.Length == 0 || instanceCode.Length == 0) return;
+        if (enterpriseCode.Length == 0 || instanceCode.Length == 0) return;
 
         var appsBaseline = new JsonObject();
         var installations = (catalog["installations"] as JsonArray)?.OfType<JsonObject>().ToArray() ?? Array.Empty<JsonObject>();
@@ -340,7 +339,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             }
             try
             {
-                var manifest = ApplicationUIAssets.ResolveInstalledManifest(catalog, appId, appCode, instanceCode);
+                var manifest = ApplicationUIAssets.ResolveInstalledManifest(catalog, appId, enterpriseCode, instanceCode);
                 var targetVersion = ApplicationUIAssets.Text(manifest["version"]);
                 var bundle = manifest["entry"]?["asset_bundle"] as JsonObject;
                 var targetBundleVersion = bundle != null ? ApplicationUIAssets.Text(bundle["bundle_version"]) : "";

@@ -362,7 +362,7 @@ internal sealed partial class EmbeddedShellRuntimeServer : IDisposable
             // bootstrap is always null here, so ai_gateway comes from the login response or falls
             // back to the unavailable default. The bootstrap is fetched later by
             // InitializeLoginRuntimeAsync.
-            var bootstrap = (JsonObject?)null;
+            JsonObject? bootstrap = null;
             var newSession = new JsonObject
             {
                 ["logged_in"] = true,

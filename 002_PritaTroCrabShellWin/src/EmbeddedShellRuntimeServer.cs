@@ -246,7 +246,7 @@ if(projected["installations"]is not JsonArray installations)return;
 foreach(JsonNode? node in installations)
 {string app=ApplicationUIAssets.Text(node?["application_id"]);if(app.Length==0||node?["enabled"]?.GetValue<bool>()!=true)continue;
 try
-{JsonObject manifest=ApplicationUIAssets.ResolveInstalledManifest(projected,app,enterprise,instance);JsonNode? bundleNode=manifest["entry"]?["asset_bundle"];if(bundleNode is not JsonObject bundle)continue;ApplicationUIAssets.Validate(bundle);
+{JsonObject manifest=ApplicationUIAssets.ResolveInstalledManifest(projected,app,enterprise,instance);if(manifest["entry"]?["asset_bundle"] is not JsonObject bundle)continue;ApplicationUIAssets.Validate(bundle);
 string version=ApplicationUIAssets.Text(manifest["version"]);if(AreApplicationUIAssetsInstalled(app,version,bundle))continue;
 // Prewarming is best effort, so a failure for one application is swallowed and the loop moves on
 // to the next. Passing requireFresh false lets this background pass use the installed manifest
